@@ -1,0 +1,16 @@
+namespace TorviLor.Controls.FeedbackTest
+{
+    using System.Windows;
+    using System.Windows.Controls;
+
+    public partial class HandFootTestView : UserControl
+    {
+        /// <summary>
+        /// Markup-only control; the constructor just loads its XAML.
+        /// </summary>
+        public HandFootTestView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,112 @@
+using TorviLor.Audio.Model;
+using TorviLor.Audio.Service;
+using TorviLor.Bluetooth;
+using TorviLor.Helpers;
+using TorviLor.Internal;
+using TorviLor.Logging;
+using TorviLor.Network;
+using TorviLor.Utils;
+using Microsoft.Win32;
+
+namespace TorviLor.ViewModel
+{
+    class CategorySelectViewModel : PropertyChangedBase
+    {
+        public RelayCommand ChangeCategoryCommand { get; set; }
+        
+        public bool IsMusicSelected { get; set; }
+        public bool IsFPS { get; set; }
+        public bool IsVrSelected { get; set; }
+
+        public CategorySelectViewModel()
+        {
+            ChangeCategoryCommand = new RelayCommand(ChangeCategory);
+            
+            var player = AppCtx.Get<AudioToHapticConfig>();
+            var initIndex = player.Current?.CategoryIndex;
+
+            Selected(initIndex);
+            
+            player.PropertyChanged += (sender, args) =>
+            {
+                if (args.PropertyName == nameof(AudioToHapticConfig.ConfigIndex))
+                {
+                    Utilities.RunOnUiThread(this, () =>
+                    {
+                        Selected(player.Current?.CategoryIndex);
+                    });
+                }
+            };
+        }
+
+        private void ChangeCategory(object obj)
+        {
+            int id = int.Parse((string) obj);
+
+            var player = AppCtx.Get<AudioToHapticConfig>();
+            var current = player.Current.CategoryIndex;
+
+            if (id == current)
+                return;
+
+            var settings = player.GetCategorySettings(id);
+
+            if (settings.Count == 0)
+                return;
+            
+            var auto = settings[0];
+            player.ChangeConfig(auto.Id);
+            
+            Selected(id);
+        }
+        
+        private void Selected(int? index)
+        {
+            switch (index)
+            {
+                case 0:
+                    IsMusicSelected = true;
+                    IsFPS = false;
+                    IsVrSelected = false;
+                    break;
+                case 1:
+                    IsMusicSelected = false;
+                    IsFPS = true;
+                    IsVrSelected = false;
+                    break;
+                case 2:
+                    IsMusicSelected = false;
+                    IsFPS = false;
+                    IsVrSelected = true;
+                    break;
+            }
+
+            OnPropertyChanged(nameof(IsMusicSelected));
+            OnPropertyChanged(nameof(IsFPS));
+            OnPropertyChanged(nameof(IsVrSelected));
+        }
+    }
+    
+    class ATHChannelVisibleViewModel : PropertyChangedBase
+    {
+        public RelayCommand ToggleCommand { get; set; }
+        public bool IsChannelViewVisible { get; set; }
+
+        public ATHChannelVisibleViewModel()
+        {
+            ToggleCommand = new RelayCommand(Toggle);
+            var player = AppCtx.Get<AudioToHapticConfig>();
+
+            IsChannelViewVisible = player.IsChannelViewVisible;
+        }
+
+        private void Toggle(object obj)
+        {
+            var player = AppCtx.Get<AudioToHapticConfig>();
+            player.IsChannelViewVisible = !IsChannelViewVisible;
+            this.IsChannelViewVisible = player.IsChannelViewVisible;
+            
+            OnPropertyChanged(nameof(IsChannelViewVisible));
+        }
+    }
+}
