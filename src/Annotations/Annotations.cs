@@ -4,6 +4,31 @@ using System;
 
 namespace TorviLor.Annotations
 {
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Delegate)]
+    public sealed class NotNullAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Delegate)]
+    public sealed class CanBeNullAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute { }
+
+    [Flags]
+    public enum CollectionAccessType
+    {
+        None = 0,
+        Read = 1,
+        ModifyExistingContent = 2,
+        UpdatedContent = ModifyExistingContent | 4
+    }
+
+    public enum AssertionConditionType
+    {
+        IS_TRUE = 0,
+        IS_FALSE = 1,
+        IS_NULL = 2,
+        IS_NOT_NULL = 3
+    }
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter)]
     public sealed class RazorSectionAttribute : Attribute { }
 

@@ -1,9 +1,9 @@
-namespace TorviLor.Utils
+namespace TorviLor.Internal
 {
     using System.ComponentModel;
     using System.Runtime.CompilerServices;
 
-    public class NotifyPropertyChangedBase : INotifyPropertyChanged
+    public class PropertyChangedBase : INotifyPropertyChanged
     {
         /// <summary>
         /// CallerMemberName fills in the calling property's name when no argument is passed. The ?.

@@ -1,0 +1,10 @@
+namespace TorviLor.Utils
+{
+    public enum ConnectStatus
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Disconnecting
+    }
+}

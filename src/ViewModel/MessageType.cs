@@ -1,0 +1,8 @@
+namespace TorviLor.ViewModel
+{
+    public enum MessageType
+    {
+        Error,
+        Notification
+    }
+}

@@ -1,0 +1,8 @@
+namespace TorviLor.ViewModel
+{
+    public enum TestMode
+    {
+        DotMode,
+        PathMode
+    }
+}
