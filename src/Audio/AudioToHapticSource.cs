@@ -26,7 +26,7 @@ namespace TorviLor.Audio
             SettingType settingType)
         {
             // One mono provider per source. Every source is fed a single channel.
-            _provider = new BasicSpectrumProvider(channelCount: 1, sampleRate: sampleRate, fftSize: fftSize);
+            _provider = new BasicSpectrumProvider(channels: 1, sampleRate: sampleRate, fftSize: fftSize);
             SettingType = settingType;
 
             _feedback = new AudioModeGenerator(fftSize, sampleRate)

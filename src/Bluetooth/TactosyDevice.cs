@@ -326,7 +326,7 @@ namespace TorviLor.Bluetooth
         /// </summary>
         public void Mark()
         {
-            var curTime = CommonUtils.GetCurrentMillis();
+            var curTime = Utilities.GetCurrentMillis();
             if ( (curTime - lastRssiTime) > 1000)
             {
                 OnPropertyChanged("Rssi");

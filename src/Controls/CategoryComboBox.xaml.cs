@@ -54,9 +54,9 @@ namespace TorviLor.Controls
 
         private void EditConfigClick(object sender, RoutedEventArgs e)
         {
-            // On .NET Framework, Process.Start with a URL goes through the shell and opens the
-            // default browser.
-            Process.Start("https://studio.example/project");
+            // A URL opens in the default browser only through the shell, which .NET does not use
+            // unless asked.
+            Process.Start(new ProcessStartInfo("https://studio.example/project") { UseShellExecute = true });
         }
     }
 }

@@ -21,7 +21,7 @@ namespace TorviLor.Controls
         /// </summary>
         private void UIElement_OnMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            System.Diagnostics.Process.Start("http://rzr.to/surround-pc-download");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://rzr.to/surround-pc-download") { UseShellExecute = true });
             if (this.Parent != null)
             {
                 this.Parent.Close();

@@ -23,7 +23,7 @@ namespace TorviLor.Designer
                         effect.StartTime = (int) (option.Duration * effect.StartTime);
 
                         foreach (var effectMode in effect.Modes.Values)
-                            if (effectMode.Mode == FeedbackMode.DOT_MODE)
+                            if (effectMode.Mode == FeedbackMode.DotMode)
                             {
                                 foreach (var collection in effectMode.DotMode.Feedback)
                                 {

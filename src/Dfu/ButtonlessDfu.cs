@@ -11,7 +11,6 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Storage.Streams;
-using TorviLor.Data.Models;
 using TorviLor.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -89,17 +88,17 @@ namespace TorviLor.Dfu
                                 var binEntry = zipArchive.GetEntry(dat.ToString());
                                 using (var binStream = binEntry.Open())
                                 {
-                                    // Assumes the entry stream reports its Length and that a
-                                    // single Read fills the buffer.
-                                    initByte = new byte[binStream.Length];
-                                    binStream.Read(initByte, 0, (int)binStream.Length);
+                                    // A deflated entry's stream has no Length, so the entry's
+                                    // size is used, and reading goes on until the buffer is full.
+                                    initByte = new byte[binEntry.Length];
+                                    binStream.ReadExactly(initByte, 0, (int)binEntry.Length);
                                     Logger.Warn($"{Utilities.ConvertByteArrayToString(initByte)}");
                                 }
                                 var datEntry = zipArchive.GetEntry(bin.ToString());
                                 using (var datStream = datEntry.Open())
                                 {
-                                    fwBinaryBytes = new byte[datStream.Length];
-                                    datStream.Read(fwBinaryBytes, 0, (int)datStream.Length);
+                                    fwBinaryBytes = new byte[datEntry.Length];
+                                    datStream.ReadExactly(fwBinaryBytes, 0, (int)datEntry.Length);
                                 }
                                 Logger.Info($"{datEntry}");
                             }
@@ -233,7 +232,7 @@ namespace TorviLor.Dfu
                 int offset = 20 * i;
                 int cutSize = Math.Min(initPackates.Length - offset, 20);
                 byte[] dest = new byte[cutSize];
-                Buffer.BlockCopy(initPackates, 20 * i, dest, 0, cutSize);
+                System.Buffer.BlockCopy(initPackates, 20 * i, dest, 0, cutSize);
                 await dfuPacketChar.WriteValueWithResultAsync(dest.AsBuffer(), GattWriteOption.WriteWithoutResponse);
             }
 
@@ -257,7 +256,7 @@ namespace TorviLor.Dfu
                 // The create request is sized from dest before the copy below fills it; only its
                 // length matters, which is already cutSize.
                 await WriteCreateRequest(dfuControlChar, dest);
-                Buffer.BlockCopy(firmwareBytes, offset, dest, 0, cutSize);
+                System.Buffer.BlockCopy(firmwareBytes, offset, dest, 0, cutSize);
                 Logger.Warn($"page : {i}");
                 // Splits each page into 20-byte writes; a 4096-byte page gives 204 full chunks
                 // plus one of 16 bytes. A page that is a multiple of 20 ends with a zero-length
@@ -267,7 +266,7 @@ namespace TorviLor.Dfu
                     int opsetv = 20 * j;
                     int cutvsize = Math.Min(dest.Length - opsetv, 20);
                     byte[] destv = new byte[cutvsize];
-                    Buffer.BlockCopy(dest, 20 * j, destv, 0, cutvsize);
+                    System.Buffer.BlockCopy(dest, 20 * j, destv, 0, cutvsize);
                     var r = await dfuPacketChar.WriteValueWithResultAsync(destv.AsBuffer(), GattWriteOption.WriteWithoutResponse);
                     if (r.Status != GattCommunicationStatus.Success)
                     {

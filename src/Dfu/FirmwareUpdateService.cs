@@ -14,7 +14,7 @@ namespace TorviLor.Dfu
     class FirmwareUpdateService
     {
         private static readonly ILog Logger = LogManager.GetLogger(typeof(FirmwareUpdateService));
-        private static readonly string FirmwareSite = "https://apis.firmware-updates.example/updates/{0}/latest";
+        private static string FirmwareSite => Properties.Settings.Default.FirmwareSite;
 
         private readonly Dictionary<string, string> _cache = new Dictionary<string, string>();
 
@@ -35,10 +35,11 @@ namespace TorviLor.Dfu
                 var filenameZip = device.DeviceType.FirmwareService + "_" + info.Version + ".zip";
                 var fileUrl = info.DownloadUrl;
 
-                var folder = Constants.AppDataFolder;
+                var folder = Utils.Constants.AppDataFolder;
                 var file = Path.Combine(folder, "TorviLor/" + filenameZip);
 
                 Logger.Warn("Download firmware from " + file);
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
 
                 using (WebClient wc = new WebClient())
                 {

@@ -32,7 +32,7 @@ namespace TorviLor.Http
             {
                 if (httpResponse.StatusCode != HttpStatusCode.OK)
                 {
-                    throw new HttpException((int)httpResponse.StatusCode, "Did not return OK 200");
+                    throw new System.Net.Http.HttpRequestException("Did not return OK 200", null, httpResponse.StatusCode);
                 }
             }
             

@@ -1,12 +1,10 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Text;
 using TorviLor.Audio.Model;
 using TorviLor.Bluetooth;
-using TorviLor.Logics;
 using TorviLor.Properties;
-using TorviLor.Server;
+using TorviLor.Model;
 using TorviLor.Utils;
 using TorviLor.ViewModel;
 using log4net;
@@ -27,7 +25,7 @@ namespace TorviLor.Http
         public RequestHandler(HttpServer server)
         {
             _server = server;
-            _server.RootPath = "web-ui/";
+            _server.DocumentRootPath = "web-ui/";
             _server.OnGet += OnGet;
 
             _deviceWatcherService = AppCtx.Get<DeviceWatcherService>();
@@ -249,7 +247,8 @@ namespace TorviLor.Http
 
                 if (req.QueryString.Contains("volume"))
                 {
-                    var volume = Convert.ToDouble(req.QueryString["volume"]);
+                    // Invariant culture: under a comma-decimal culture "0.5" would read as 5.
+                    var volume = Convert.ToDouble(req.QueryString["volume"], System.Globalization.CultureInfo.InvariantCulture);
                     AppCtx.Get<HapticFeedbackPlayer>().SDKAudioToHapticOption = new SdkAudioToHapticOption()
                     {
                         Volume = (float) volume,

@@ -233,7 +233,16 @@ namespace TorviLor.Internal
 
             if (exeFile == null)
                 return null;
-            return AssemblyName.GetAssemblyName(exeFile).Version;
+            try
+            {
+                return AssemblyName.GetAssemblyName(exeFile).Version;
+            }
+            catch (BadImageFormatException)
+            {
+                // A native exe (such as the .NET app host): take its file version instead.
+                var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(exeFile);
+                return new Version(info.FileMajorPart, info.FileMinorPart, info.FileBuildPart, info.FilePrivatePart);
+            }
         }
 
         private bool IsExeExists()

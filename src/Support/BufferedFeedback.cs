@@ -167,18 +167,18 @@ namespace TorviLor.Support
             foreach (PositionType type in positionToPointsMapping.Keys)
             {
                 List<DotPoint> points = positionToPointsMapping[type];
-                // TactosyL and TactosyR frames get an extra TactosyLT or TactosyRT frame converted
+                // Left and Right frames get an extra ForearmL or ForearmR frame converted
                 // from the same points, so newer arm devices play alongside the older ones. The
                 // original frame is still added below.
-                if (type == PositionType.TactosyL)
+                if (type == PositionType.Left)
                 {
                     var tactosy2Points = CompatibilityUtils.ConvertTactosy1ToTactosy2(points);
-                    arrays.Add(HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyLT, tactosy2Points));
+                    arrays.Add(HapticFeedbackFrame.AsFeedbackFrame(PositionType.ForearmL, tactosy2Points));
                 }
-                if (type == PositionType.TactosyR)
+                if (type == PositionType.Right)
                 {
                     var tactosy2Points = CompatibilityUtils.ConvertTactosy1ToTactosy2(points);
-                    arrays.Add(HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyRT, tactosy2Points));
+                    arrays.Add(HapticFeedbackFrame.AsFeedbackFrame(PositionType.ForearmR, tactosy2Points));
                 }
 
                 HapticFeedbackFrame feedbackFrame = HapticFeedbackFrame.AsFeedbackFrame(type, points);
@@ -400,15 +400,15 @@ namespace TorviLor.Support
             }
 
             HapticFeedbackFrame compFrame = null;
-            if (position == PositionType.TactosyL)
+            if (position == PositionType.Left)
             {
                 var tactosy2Points = CompatibilityUtils.ConvertTactosy1ToTactosy2(points);
-                compFrame = HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyLT, tactosy2Points);
+                compFrame = HapticFeedbackFrame.AsFeedbackFrame(PositionType.ForearmL, tactosy2Points);
             }
-            else if (position == PositionType.TactosyR)
+            else if (position == PositionType.Right)
             {
                 var tactosy2Points = CompatibilityUtils.ConvertTactosy1ToTactosy2(points);
-                compFrame = HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyRT, tactosy2Points);
+                compFrame = HapticFeedbackFrame.AsFeedbackFrame(PositionType.ForearmR, tactosy2Points);
             }
 
             HapticFeedback = new Dictionary<int, HapticFeedbackFrame[]>();
@@ -422,17 +422,17 @@ namespace TorviLor.Support
                 // variants. No conversion to Tactosy2 is done here.
                 if (position == PositionType.All)
                 {
-                    HapticFeedbackFrame tactosyL = HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyL, points);
-                    HapticFeedbackFrame tactosyR = HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyR, points);
+                    HapticFeedbackFrame tactosyL = HapticFeedbackFrame.AsFeedbackFrame(PositionType.Left, points);
+                    HapticFeedbackFrame tactosyR = HapticFeedbackFrame.AsFeedbackFrame(PositionType.Right, points);
                     HapticFeedbackFrame vestFront = HapticFeedbackFrame.AsFeedbackFrame(PositionType.VestFront, points);
                     HapticFeedbackFrame vestBack = HapticFeedbackFrame.AsFeedbackFrame(PositionType.VestBack, points);
                     HapticFeedbackFrame face = HapticFeedbackFrame.AsFeedbackFrame(PositionType.Head, points);
-                    HapticFeedbackFrame handL = HapticFeedbackFrame.AsFeedbackFrame(PositionType.LeftHand, points);
-                    HapticFeedbackFrame handR = HapticFeedbackFrame.AsFeedbackFrame(PositionType.RightHand, points);
-                    HapticFeedbackFrame footR = HapticFeedbackFrame.AsFeedbackFrame(PositionType.RightFoot, points);
-                    HapticFeedbackFrame footL = HapticFeedbackFrame.AsFeedbackFrame(PositionType.LeftFoot, points);
-                    HapticFeedbackFrame tactosyRT = HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyRT, points);
-                    HapticFeedbackFrame tactosyLT = HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyLT, points);
+                    HapticFeedbackFrame handL = HapticFeedbackFrame.AsFeedbackFrame(PositionType.HandL, points);
+                    HapticFeedbackFrame handR = HapticFeedbackFrame.AsFeedbackFrame(PositionType.HandR, points);
+                    HapticFeedbackFrame footR = HapticFeedbackFrame.AsFeedbackFrame(PositionType.FootR, points);
+                    HapticFeedbackFrame footL = HapticFeedbackFrame.AsFeedbackFrame(PositionType.FootL, points);
+                    HapticFeedbackFrame tactosyRT = HapticFeedbackFrame.AsFeedbackFrame(PositionType.ForearmR, points);
+                    HapticFeedbackFrame tactosyLT = HapticFeedbackFrame.AsFeedbackFrame(PositionType.ForearmL, points);
 
                     map = new[]
                     { tactosyL, tactosyR, vestFront, vestBack, face, tactosyRT, tactosyLT, handL, handR, footR, footL
@@ -472,15 +472,15 @@ namespace TorviLor.Support
             }
 
             HapticFeedbackFrame compFrame = null;
-            if (position == PositionType.TactosyL)
+            if (position == PositionType.Left)
             {
                 // Path points are positional rather than index based, so the arm-variant frame
                 // reuses them without conversion.
-                compFrame = HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyLT, points);
+                compFrame = HapticFeedbackFrame.AsFeedbackFrame(PositionType.ForearmL, points);
             }
-            else if (position == PositionType.TactosyR)
+            else if (position == PositionType.Right)
             {
-                compFrame = HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyRT, points);
+                compFrame = HapticFeedbackFrame.AsFeedbackFrame(PositionType.ForearmR, points);
             }
 
             HapticFeedback = new Dictionary<int, HapticFeedbackFrame[]>();
@@ -490,17 +490,17 @@ namespace TorviLor.Support
                 HapticFeedbackFrame[] map;
                 if (position == PositionType.All)
                 {
-                    HapticFeedbackFrame tactosyL = HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyL, points);
-                    HapticFeedbackFrame tactosyR = HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyR, points);
+                    HapticFeedbackFrame tactosyL = HapticFeedbackFrame.AsFeedbackFrame(PositionType.Left, points);
+                    HapticFeedbackFrame tactosyR = HapticFeedbackFrame.AsFeedbackFrame(PositionType.Right, points);
                     HapticFeedbackFrame vestFront = HapticFeedbackFrame.AsFeedbackFrame(PositionType.VestFront, points);
                     HapticFeedbackFrame vestBack = HapticFeedbackFrame.AsFeedbackFrame(PositionType.VestBack, points);
                     HapticFeedbackFrame face = HapticFeedbackFrame.AsFeedbackFrame(PositionType.Head, points);
-                    HapticFeedbackFrame handL = HapticFeedbackFrame.AsFeedbackFrame(PositionType.LeftHand, points);
-                    HapticFeedbackFrame handR = HapticFeedbackFrame.AsFeedbackFrame(PositionType.RightHand, points);
-                    HapticFeedbackFrame footR = HapticFeedbackFrame.AsFeedbackFrame(PositionType.RightFoot, points);
-                    HapticFeedbackFrame footL = HapticFeedbackFrame.AsFeedbackFrame(PositionType.LeftFoot, points);
-                    HapticFeedbackFrame tactosyRT = HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyRT, points);
-                    HapticFeedbackFrame tactosyLT = HapticFeedbackFrame.AsFeedbackFrame(PositionType.TactosyLT, points);
+                    HapticFeedbackFrame handL = HapticFeedbackFrame.AsFeedbackFrame(PositionType.HandL, points);
+                    HapticFeedbackFrame handR = HapticFeedbackFrame.AsFeedbackFrame(PositionType.HandR, points);
+                    HapticFeedbackFrame footR = HapticFeedbackFrame.AsFeedbackFrame(PositionType.FootR, points);
+                    HapticFeedbackFrame footL = HapticFeedbackFrame.AsFeedbackFrame(PositionType.FootL, points);
+                    HapticFeedbackFrame tactosyRT = HapticFeedbackFrame.AsFeedbackFrame(PositionType.ForearmR, points);
+                    HapticFeedbackFrame tactosyLT = HapticFeedbackFrame.AsFeedbackFrame(PositionType.ForearmL, points);
 
                     map = new[]
                     { tactosyL, tactosyR, vestFront, vestBack, face, tactosyRT, tactosyLT,

@@ -66,6 +66,11 @@ namespace TorviLor.Utils
         public void SetString(string key, string value)
         {
             _configMap[key] = value;
+            Save();
+        }
+
+        private void Save()
+        {
             TorviLor.Properties.Settings.Default.PairedDeviceInfos = JsonConvert.SerializeObject(_configMap);
             TorviLor.Properties.Settings.Default.Save();
         }
@@ -151,8 +156,7 @@ namespace TorviLor.Utils
         }
 
         /// <summary>
-        /// Remove and RemoveAll change only the in-memory map. The stored JSON is rewritten on the
-        /// next Set call.
+        /// Remove and RemoveAll save the map, like the setters.
         /// </summary>
         public void Remove(string key)
         {
@@ -160,12 +164,14 @@ namespace TorviLor.Utils
             {
                 string val;
                 _configMap.TryRemove(key, out val);
+                Save();
             }
         }
 
         public void RemoveAll()
         {
             _configMap.Clear();
+            Save();
         }
 
         public void Dispose()

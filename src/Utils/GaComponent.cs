@@ -2,6 +2,7 @@ namespace TorviLor.Utils
 {
     using System;
     using System.Collections.Generic;
+    using System.Threading.Tasks;
 
     using TorviLor.Bluetooth;
     using TorviLor.Converters;
@@ -20,7 +21,8 @@ namespace TorviLor.Utils
     {
         private static readonly ILog Logger = LogManager.GetLogger(typeof(GaComponent));
 
-        private static readonly string GA_URL = "http://www.google-analytics.com/collect";
+        // Default: http://www.google-analytics.com/collect
+        private static string GA_URL => Properties.Settings.Default.AnalyticsUrl;
 
         private static readonly string TRACKING_ID = "UA-XXXXXXXX-X";
 
@@ -32,6 +34,8 @@ namespace TorviLor.Utils
         {
             id = GetPlayerId();
             label = GetLabel();
+            // Connected devices are tracked off the watcher's thread: a send blocks until it fails.
+            AppCtx.Get<DeviceWatcherService>().DeviceConnected += device => Task.Run(() => TrackDevice(device));
         }
 
         /// <summary>

@@ -6,7 +6,8 @@ namespace TorviLor.Utils
     using Newtonsoft.Json.Converters;
     using Newtonsoft.Json.Serialization;
 
-    public class JsonSupport
+    // Static, with extension methods: ConfigHandler calls str.Deserialize<T>() and msg.Serialize().
+    public static class JsonSupport
     {
         /// <summary>
         /// Shared settings for the app's JSON: camelCase property names and enums written as names.
@@ -24,12 +25,12 @@ namespace TorviLor.Utils
             }
         };
 
-        public static T Deserialize<T>(string str)
+        public static T Deserialize<T>(this string str)
         {
             return JsonConvert.DeserializeObject<T>(str, SerializerSettings);
         }
 
-        public static string Serialize(object msg)
+        public static string Serialize(this object msg)
         {
             return JsonConvert.SerializeObject(msg, SerializerSettings);
         }

@@ -86,7 +86,7 @@ namespace TorviLor.Utils
             foreach (var ip in remotes)
             {
                 string url = "ws://" + ip + "/feedbacks";
-                var ws = new WebSocket(url);
+                var ws = new WebSocketSharp.WebSocket(url);
                 var connection = new Connection();
                 connection.IsConnected = ConnectStatus.Connecting;
                 ws.OnMessage += (sender, e) =>
@@ -112,7 +112,9 @@ namespace TorviLor.Utils
                     connection.IsConnected = ConnectStatus.Connected;
                 };
                 
-                ws.ConnectAsync();
+                // ConnectAsync relies on delegate BeginInvoke, which .NET lacks; Connect runs off
+                // this thread instead.
+                Task.Run(() => ws.Connect());
                 connection.WebSocket = ws;
                 // A repeated address replaces the earlier entry in the map, but its socket stays
                 // open.
@@ -134,16 +136,20 @@ namespace TorviLor.Utils
                 
                 if (value.IsConnected == ConnectStatus.Connected)
                 {
-                    value.WebSocket.SendAsync(msg, (b) =>
-                    {
-                        // ignored
-                    });
+                    value.WebSocket.Send(msg);
                 }
                 else if (value.IsConnected == ConnectStatus.Disconnected)
                 {
                     
                     value.IsConnected = ConnectStatus.Connecting;
-                    value.WebSocket.ConnectAsync();
+                    // Send already runs off the event thread, so the synchronous Connect is used.
+                    // After a run of failed attempts websocket-sharp refuses one silently, without
+                    // OnClose; the peer is then marked Disconnected so the next send tries again.
+                    value.WebSocket.Connect();
+                    if (value.WebSocket.ReadyState != WebSocketState.Open)
+                    {
+                        value.IsConnected = ConnectStatus.Disconnected;
+                    }
                 }
             }
         }

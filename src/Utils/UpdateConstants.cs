@@ -15,6 +15,7 @@ namespace TorviLor.Utils
             return true;
         }
 
-        public static readonly string ApiUrl = "https://api.github.com/repos/example-vendor/example-app/releases";
+        // Default: https://api.github.com/repos/example-vendor/example-app/releases
+        public static string ApiUrl => Properties.Settings.Default.UpdateApiUrl;
     }
 }

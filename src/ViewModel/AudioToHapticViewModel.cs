@@ -66,6 +66,7 @@ namespace TorviLor.ViewModel
             CapturingModeChangeCommand = new RelayCommand(CapturingModeChange);
             ResetCommand = new RelayCommand(ResetToDefault);
             DelayMillisAddCommand = new RelayCommand(AddDelay);
+            DelayMillisCommand = new RelayCommand(s => _config.DelayMillis = (int)s);
 
             _audioToHapticPlayer = AppCtx.Get<AudioToHapticPlayer>();
             _audioDeviceWatcher = AppCtx.Get<AudioDeviceWatcher>();
@@ -133,7 +134,7 @@ namespace TorviLor.ViewModel
         private async void ResetToDefault(object s)
         {
             GlobalConfigViewModel.Instance?.Reset();
-            _audioToHapticPlayer.ResetConfig();
+            _config.ResetConfig();
         }
 
         /// <summary>

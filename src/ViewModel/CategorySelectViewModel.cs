@@ -1,10 +1,7 @@
 using TorviLor.Audio.Model;
-using TorviLor.Audio.Service;
 using TorviLor.Bluetooth;
 using TorviLor.Helpers;
 using TorviLor.Internal;
-using TorviLor.Logging;
-using TorviLor.Network;
 using TorviLor.Utils;
 using Microsoft.Win32;
 

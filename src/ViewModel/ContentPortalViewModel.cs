@@ -30,7 +30,8 @@ namespace TorviLor.ViewModel
         private Process curProcess;
 
         private Timer _runningCheckTimer;
-        private static readonly string PortalUrl = "https://api.github.com/repos/example-org/example-mod-manager/releases";
+        // Default: https://api.github.com/repos/example-org/example-mod-manager/releases
+        private static string PortalUrl => Properties.Settings.Default.PortalUrl;
         private static string AssetNamePattern = "BhapticsToolBox**.zip";
         private static string InstallFolderName = "content-portal";
 
@@ -74,6 +75,7 @@ namespace TorviLor.ViewModel
                 // ShowDialog blocks until the install window closes. Run is then tried anyway, and
                 // it returns false if the exe is still missing.
                 _installWindow = new ContentPortalInstallWindow();
+                _installWindow.DataContext = this;
                 _installWindow.ShowDialog();
                 Run();
             }
@@ -95,7 +97,7 @@ namespace TorviLor.ViewModel
             OnPropertyChanged("Message");
             var r = await _gihubDownLoader.CheckForUpdates();
             // Each early exit below resets IsInstalling, so the install command can be used again.
-            if (!r.CanUpdate)
+            if (r.LastVersion != null && !r.CanUpdate)
             {
                 Message = "Nothing to Update.";
                 OnPropertyChanged("Message");

@@ -100,7 +100,7 @@ namespace TorviLor.ViewModel{
             OnPropertyChanged(nameof(SelectedDevice));
             // Front/back coupling can only be offered for a vest or for no selection. The same
             // rule is applied again in UpdateDeviceList.
-            if (SelectedDevice == null || SelectedDevice.PositionType == PositionType.VestGlove)
+            if (SelectedDevice == null || SelectedDevice.PositionType == PositionType.Vest)
             {
                 IsFrontBackCouplingEnable = true;
                 OnPropertyChanged(nameof(IsFrontBackCouplingEnable));
@@ -120,8 +120,8 @@ namespace TorviLor.ViewModel{
             // drawing has to keep calling Draw.
             if (IsFrontBackCoupling)
             {
-                player.Submit("___back____", PositionType.Back, new PathPoint(x, y, (int)Intensity, 3), 100);
-                player.Submit("___front____", PositionType.Front, new PathPoint(x, y, (int)Intensity, 3), 100);
+                player.Submit("___back____", PositionType.VestBack, new PathPoint(x, y, (int)Intensity, 3), 100);
+                player.Submit("___front____", PositionType.VestFront, new PathPoint(x, y, (int)Intensity, 3), 100);
             }
             else
             {
@@ -204,17 +204,17 @@ namespace TorviLor.ViewModel{
             
             // On a vest, the left grid drives the front and the right grid drives the back.
             // Coupling sends the left selection to both sides, and the right grid is ignored.
-            if (SelectedDevice.PositionType == PositionType.VestGlove)
+            if (SelectedDevice.PositionType == PositionType.Vest)
             {
                 if (IsFrontBackCoupling)
                 {
-                    player.Submit("_vestfront_", PositionType.Front, dotsLeft, 200);
-                    player.Submit("_vestback_", PositionType.Back, dotsLeft, 200);
+                    player.Submit("_vestfront_", PositionType.VestFront, dotsLeft, 200);
+                    player.Submit("_vestback_", PositionType.VestBack, dotsLeft, 200);
                 }
                 else
                 {
-                    player.Submit("_vestfront_", PositionType.Front, dotsLeft, 200);
-                    player.Submit("_vestback_", PositionType.Back, dotsRight, 200);
+                    player.Submit("_vestfront_", PositionType.VestFront, dotsLeft, 200);
+                    player.Submit("_vestback_", PositionType.VestBack, dotsRight, 200);
                 }
             }
             else
@@ -306,7 +306,7 @@ namespace TorviLor.ViewModel{
                 Reset(null);
             }
 
-            if (SelectedDevice == null || SelectedDevice.PositionType == PositionType.VestGlove)
+            if (SelectedDevice == null || SelectedDevice.PositionType == PositionType.Vest)
             {
                 IsFrontBackCouplingEnable = true;
                 OnPropertyChanged(nameof(IsFrontBackCouplingEnable));

@@ -24,7 +24,19 @@ namespace TorviLor.ViewModel
 
         private readonly ILog _logger = LogManager.GetLogger(typeof(GlobalConfigViewModel));
 
-        public int NumberOfMaxClients { get; set; } = 10;
+        public int NumberOfMaxClients
+        {
+            get => Settings.Default.NumberOfMaxClients;
+            set
+            {
+                if (Settings.Default.NumberOfMaxClients != value)
+                {
+                    Settings.Default.NumberOfMaxClients = value;
+                    Settings.Default.Save();
+                    OnPropertyChanged(nameof(NumberOfMaxClients));
+                }
+            }
+        }
 
         public GlobalConfigViewModel()
         {
@@ -192,13 +204,12 @@ namespace TorviLor.ViewModel
             var productName = "TorviLor";
             
             RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-            System.Reflection.Assembly curAssembly = System.Reflection.Assembly.GetExecutingAssembly();
 
             if (IsRunStartup)
             {
                 // Add Application to Startup (current user only)
                 if (rk != null) 
-                    rk.SetValue(productName, curAssembly.Location);
+                    rk.SetValue(productName, System.Environment.ProcessPath);
             }
             else
             {

@@ -84,7 +84,7 @@ namespace TorviLor.ViewModel{
 
         private void OpenLink(object obj)
         {
-            Process.Start(Link);
+            Process.Start(new ProcessStartInfo(Link) { UseShellExecute = true });
         }
 
         public string Name { get; set; }

@@ -5,7 +5,7 @@ using System.Windows;
 using TorviLor.Audio;
 using TorviLor.Audio.Model;
 using TorviLor.Utils;
-using BhTorviLor.Audio.Utils;
+using TorviLor.Audio.Utils;
 using log4net;
 
 namespace TorviLor.Views
@@ -24,7 +24,7 @@ namespace TorviLor.Views
             InitializeComponent();
             for (var i = 0; i < _rectangles.Length; i++)
             {
-                var value = Constants.GetLowRange(i, (int) AudioToHapticSourceCollection.FFT_SIZE).Frequency;
+                var value = Audio.Model.Constants.GetLowRange(i, (int) AudioToHapticSourceCollection.FFT_SIZE).Frequency;
                 var label = value + " Hz";
                 // Values above 1000 Hz are shown in kHz to one decimal, so 1500 becomes "1.5 kHz".
                 // Exactly 1000 stays "1000 Hz".

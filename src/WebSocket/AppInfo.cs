@@ -1,5 +1,3 @@
-using AForge;
-
 namespace TorviLor.WebSocket
 {
     /// <summary>

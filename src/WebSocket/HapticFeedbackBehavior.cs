@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 using log4net;
-using AForge;
 using System.Windows.Threading;
 using System.Timers;
 
@@ -124,10 +123,8 @@ namespace TorviLor.WebSocket
                 {"Values", JsonConvert.SerializeObject(byteInts)}
             });
 
-            SendAsync(sendMessage, b =>
-            {
-                _logger.Debug($"SendAsync({ID})");
-            });
+            Send(sendMessage);
+            _logger.Debug($"Send({ID})");
         }
     }
 }

@@ -10,7 +10,6 @@ using log4net;
 using Newtonsoft.Json;
 using WebSocketSharp;
 using WebSocketSharp.Server;
-using AForge;
 using System.Windows.Threading;
 using System.Timers;
 using Newtonsoft.Json.Linq;
@@ -322,7 +321,7 @@ namespace TorviLor.WebSocket
             if (diff > 5000) return;
 
             // While a send is pending, new frames are dropped rather than queued. _isSending
-            // clears in the send completion callback.
+            // clears once the send returns.
             if (_isSending)
             {
                 return;
@@ -365,16 +364,15 @@ namespace TorviLor.WebSocket
 
             var dump = JsonConvert.SerializeObject(res, jsonSerializerSettings);
             // An identical payload is not resent. prevSentMsg updates only once a send completes.
+            // Send is synchronous: SendAsync relies on delegate BeginInvoke, which .NET lacks.
             if (prevSentMsg.Equals(dump))
             {
                 _isSending = false;
                 return;
             }
-            SendAsync(dump, b =>
-            {
-                prevSentMsg = dump;
-                _isSending = false;
-            });
+            Send(dump);
+            prevSentMsg = dump;
+            _isSending = false;
         }
     }
 }

@@ -137,7 +137,17 @@ namespace TorviLor.WebSocket
             // With KeepClean off, websocket-sharp does not sweep inactive sessions.
             webSocketServer.KeepClean = false;
 
-            webSocketServer?.Start();
+            try
+            {
+                webSocketServer?.Start();
+            }
+            catch (InvalidOperationException e)
+            {
+                // Start throws when another process already listens on the port, which the check
+                // above (established connections only) does not see. That too is only a notice.
+                _logger.Error($"Port Not Available({DefaultPort}) {e.Message}");
+                ErrorMessageViewModel.Instance?.Notify(Properties.Resources.NotificationAnotherPlayer, MessageType.Error);
+            }
             if (webSocketServer.IsListening)
             {
                 _logger.Error($"Listening on port {webSocketServer.Port}, and providing WebSocket services:");

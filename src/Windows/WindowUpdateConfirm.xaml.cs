@@ -42,8 +42,29 @@ namespace TorviLor.Windows
         }
 
         #region privates
-        private void Update(Utils.UpdateInfo newVersion)
+        private async void Update(Utils.UpdateInfo newVersion)
         {
+            try
+            {
+                await _updateService.DownloadUpdate(newVersion, (value, max) =>
+                {
+                    Percent = (int) (value * 100 / max);
+                    RaisePropertyChanged(nameof(Percent));
+                });
+            }
+            catch (Exception e)
+            {
+                _logger.Error($"Update() {e.Message}", e);
+                Message = "Failed to download the update.";
+                RaisePropertyChanged(nameof(Message));
+                return;
+            }
+
+            // Closing the window cancels the hand-over to the updater.
+            if (!closed)
+            {
+                _updateService.Start();
+            }
         }
         #endregion
 

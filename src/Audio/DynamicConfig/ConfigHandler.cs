@@ -142,8 +142,7 @@ namespace TorviLor.Audio.DynamicConfig
         void SendError(AthErrorMessage errorMessage)
         {
             var message = new MessageFormat { MessageType = AthMessageType.Error, Message = errorMessage.Serialize() };
-            // Sent asynchronously; the completion result is ignored.
-            SendAsync(message.Serialize(), b => { });
+            Send(message.Serialize());
         }
 
         private static MessageFormat LoadMessage(string str)

@@ -145,7 +145,7 @@ namespace TorviLor.Audio.Processing
                 var fft_result = buffer.ToFloat().ToSingleSided(sampleRate, fftSize);
 
                 // Power over the whole single-sided spectrum; it only feeds CurrentDb.
-                var totalPsd = MathUtils.ConvertToPsd(fft_result, new Range() { From = 0, To = fft_result.Length - 1 });
+                var totalPsd = MathUtils.ConvertToPsd(fft_result, new Model.Range() { From = 0, To = fft_result.Length - 1 });
                 CurrentDb = MathUtils.PsdToDb(totalPsd, sampleRate, fftSize);
 
                 for (var i = 0; i < conf.SubFilters.Length; i++)
@@ -153,7 +153,7 @@ namespace TorviLor.Audio.Processing
                     var subFilter = conf.SubFilters[i];
                     // The band's bins come from the fixed table by index; the sub-filter only
                     // supplies thresholds and motors.
-                    var range = Constants.GetLowRange(i, fftSize);
+                    var range = Model.Constants.GetLowRange(i, fftSize);
 
                     var psd = MathUtils.ConvertToPsd(fft_result, range);
                     var motors = subFilter.Motors;

@@ -1,5 +1,6 @@
 using System;
 using Bhaptics.Tact;
+using TorviLor.Utils;
 using TorviLor.ViewModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -53,9 +54,9 @@ namespace TorviLor.Controls.FeedbackTest
 
         private void Draw(Canvas canvas, Point currentPoint)
         {
-            var currentTime = CommonUtils.GetCurrentMillis();
+            var currentTime = Utilities.GetCurrentMillis();
             // Thicker stroke for higher intensity; for example, intensity 50 gives 2 + 50/5 = 12.
-            Line.StrokeThickness = 2 + (FeedbackTestViewModel.Instance.Intensity / 5d);
+            Line.StrokeThickness = 2 + ((FeedbackTestViewModel.Instance?.Intensity ?? 0) / 5d);
             Polyline line = Line;
 
             var currX = (int)currentPoint.X;
