@@ -45,6 +45,11 @@ namespace TorviLor.Views
             }
         }
 
+        private void OnFirmwareUpdateClick(object sender, RoutedEventArgs e)
+        {
+            ((sender as FrameworkElement)?.DataContext as TactosyDevice)?.FirmwareUpdate();
+        }
+
         [SuppressMessage("ReSharper", "SuspiciousTypeConversion.Global")]
         private void OnWaitTimeChange(object sender, SelectionChangedEventArgs e)
         {

@@ -321,7 +321,7 @@ namespace TorviLor.WebSocket
             if (diff > 5000) return;
 
             // While a send is pending, new frames are dropped rather than queued. _isSending
-            // clears once the send returns.
+            // clears in the send completion callback.
             if (_isSending)
             {
                 return;
@@ -364,15 +364,18 @@ namespace TorviLor.WebSocket
 
             var dump = JsonConvert.SerializeObject(res, jsonSerializerSettings);
             // An identical payload is not resent. prevSentMsg updates only once a send completes.
-            // Send is synchronous: SendAsync relies on delegate BeginInvoke, which .NET lacks.
             if (prevSentMsg.Equals(dump))
             {
                 _isSending = false;
                 return;
             }
-            Send(dump);
-            prevSentMsg = dump;
-            _isSending = false;
+            // SendAsync relies on delegate BeginInvoke, which .NET lacks: Send runs on the pool.
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                Send(dump);
+                prevSentMsg = dump;
+                _isSending = false;
+            });
         }
     }
 }

@@ -19,6 +19,7 @@ namespace TorviLor.Tests
         {
             Settings.Default.Reset();
             Settings.Default.IsEnableWebUi = true;
+            Settings.Default.AnalyticsUrl = "http://127.0.0.1:9/collect";
             Settings.Default.Save();
             new GlobalConfigViewModel();
             new ErrorMessageViewModel();

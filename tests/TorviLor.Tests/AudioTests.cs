@@ -1,0 +1,197 @@
+namespace TorviLor.Tests
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Net.Http;
+    using System.Threading;
+
+    using Bhaptics.Tact;
+
+    using CSCore.DSP;
+    using CSCore.Utils;
+
+    using Newtonsoft.Json.Linq;
+
+    using TorviLor.Audio;
+    using TorviLor.Audio.Model;
+    using TorviLor.Audio.Processing;
+    using TorviLor.Audio.Utils;
+    using TorviLor.Model;
+    using TorviLor.Utils;
+
+    using Xunit;
+
+    /// <summary>
+    /// Audio to haptic: captured sound through the bundled presets to the haptic player, the editor
+    /// socket /v2/audio_to_haptic, the HTTP switch, and the arithmetic underneath.
+    /// </summary>
+    [Collection("App")]
+    public class AudioTests
+    {
+        private const int SampleRate = 48000; // the stand-in output device's rate
+
+        private readonly AudioToHapticConfig _config = AppCtx.Get<AudioToHapticConfig>();
+
+        public AudioTests()
+        {
+            // Bundled presets (music first), vest and arms on, no delay, switched off.
+            _config.ResetConfig();
+        }
+
+        private static JObject WaitForConfig(ServerClient client, Func<JObject, bool> match)
+        {
+            var reply = client.WaitFor(m => (string) m["messageType"] == "Config" && match(JObject.Parse((string) m["message"])));
+            return JObject.Parse((string) reply["message"]);
+        }
+
+        [Fact]
+        public void ToneInOneBandDrivesThatBandsMotorsAndSilenceNone()
+        {
+            AppCtx.Get<AudioToHapticPlayer>();
+            var player = AppCtx.Get<HapticFeedbackPlayer>();
+            player.TurnOff();
+            var audioFrames = 0;
+            var driven = new ConcurrentDictionary<string, bool>();
+            Action<PlayerResponse> onFrame = response =>
+            {
+                if (response.ActiveKeys.Any(key => key.StartsWith(AudioModeGenerator.AUDIO_TO_HAPTIC_KEY_PREFIX)))
+                {
+                    Interlocked.Increment(ref audioFrames);
+                }
+
+                foreach (var status in response.Status)
+                {
+                    for (var i = 0; i < status.Value.Length; i++)
+                    {
+                        if (status.Value[i] > 0)
+                        {
+                            driven[status.Key + i] = true;
+                        }
+                    }
+                }
+            };
+            player.FrameChanged += onFrame;
+            try
+            {
+                // The stand-in device plays silence: the generators submit, but only zeros.
+                _config.IsEnable = true;
+                Assert.True(SpinWait.SpinUntil(() => audioFrames >= 10, 3000));
+                Assert.Empty(driven.Keys);
+
+                // 2 s of 1400 Hz, in band 7 (1148-1641 Hz), at half scale on the left channel.
+                var samples = new float[SampleRate * 2 * 2];
+                for (var i = 0; i < SampleRate * 2; i++)
+                {
+                    samples[2 * i] = (float) (0.5 * Math.Sin(2 * Math.PI * 1400 * i / SampleRate));
+                }
+
+                AppCtx.Get<AudioDeviceWatcher>().Devices[0].Play(samples);
+                Assert.True(SpinWait.SpinUntil(() => driven.ContainsKey("VestFront8"), 4000));
+                Thread.Sleep(300);
+
+                // The music preset's left channel puts band 7 on motors 8 and 9 of both vest sides.
+                Assert.Equal(new[] { "VestBack8", "VestBack9", "VestFront8", "VestFront9" }, driven.Keys.OrderBy(k => k));
+            }
+            finally
+            {
+                player.FrameChanged -= onFrame;
+                _config.IsEnable = false;
+            }
+        }
+
+        [Fact]
+        public void EditorSelectsAndRemovesPresetsAndGetsTheConfigBack()
+        {
+            using (var client = new ServerClient("/v2/audio_to_haptic"))
+            {
+                var config = WaitForConfig(client, c => (bool) c["shouldUpdate"]);
+                Assert.Equal(new[] { "default-music", "default-fps", "default-vr" }, config["settings"].Select(s => (string) s["id"]));
+                Assert.Equal("default-music", (string) config["currentId"]);
+
+                client.Send(@"{""messageType"":""SelectConfig"",""message"":""default-vr""}");
+                WaitForConfig(client, c => (string) c["currentId"] == "default-vr");
+                Assert.Equal(2, _config.ConfigIndex);
+
+                client.Send(@"{""messageType"":""RemoveConfig"",""message"":""default-music""}");
+                config = WaitForConfig(client, c => c["settings"].Count() == 2);
+                Assert.Equal(new[] { "default-fps", "default-vr" }, config["settings"].Select(s => (string) s["id"]));
+                Assert.Equal("default-vr", (string) config["currentId"]);
+                Assert.Equal(1, _config.ConfigIndex);
+            }
+        }
+
+        [Fact]
+        public void HttpSwitchesOnWithAPresetAndOff()
+        {
+            using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:15881/v1/api/audio-to-haptic/") })
+            {
+                var configurations = JArray.Parse(http.GetStringAsync("configurations").Result);
+                Assert.Equal("FPS", (string) configurations[1]["name"]);
+
+                Assert.Equal("success", http.GetStringAsync("on?conf-index=1").Result);
+                Assert.True(_config.IsEnable);
+                Assert.Equal("default-fps", _config.Current.Id);
+
+                Assert.Equal("success", http.GetStringAsync("off").Result);
+                Assert.False(_config.IsEnable);
+            }
+        }
+
+        [Fact]
+        public void LevelsAndThresholdsStayFiniteAndPercentileKeepsTheHistory()
+        {
+            Assert.Equal(-200, MathUtils.PsdToDb(0, SampleRate, 2048));
+
+            // A band whose adaptive thresholds meet: off at the threshold, full above it.
+            Assert.Equal(0, MathUtils.Thresholding(-40, -40, -40, 100, 0.95f));
+            Assert.Equal(95, MathUtils.Thresholding(-39, -40, -40, 100, 0.95f));
+
+            var history = new[] { -20f, -50f, -30f };
+            Assert.Equal(-30, MathUtils.Percentile(history, 0.5f));
+            Assert.Equal(new[] { -20f, -50f, -30f }, history);
+        }
+
+        [Fact]
+        public void MotorUpdateSkipsWhatCannotPlayAndBlendKeepsTheCurrentFrame()
+        {
+            var current = new MotorResponse();
+            Assert.False(current.Update(null, 50, true, true));
+            var motors = new List<Motor>
+            {
+                null,
+                new Motor { Position = PositionType.VestFront, Index = 20 },
+                new Motor { Position = PositionType.Head, Index = 0 },
+                new Motor { Position = PositionType.ForearmL, Index = 0 }
+            };
+            Assert.False(current.Update(motors, 50, true, false));
+
+            motors.Add(new Motor { Position = PositionType.VestFront, Index = 0 });
+            Assert.True(current.Update(motors, 80, true, false));
+
+            var blended = MotorResponse.Blend(new MotorResponse(), current, 0.8);
+            Assert.Equal(64, blended.VestFront()[0].Intensity);
+            Assert.Equal(80, current.VestFront()[0].Intensity);
+            Assert.All(current.ForearmLeft(), point => Assert.Equal(0, point.Intensity));
+        }
+
+        [Fact]
+        public void FftPutsAFullScaleToneInItsBinAtZeroDb()
+        {
+            var provider = new BasicSpectrumProvider(1, SampleRate, FftSize.Fft2048);
+            for (var i = 0; i < 2048; i++)
+            {
+                provider.Add(new[] { (float) Math.Sin(2 * Math.PI * 100 * i / 2048) }, 1);
+            }
+
+            var buffer = new Complex[2048];
+            Assert.True(provider.GetFftData(buffer, this));
+            var spectrum = buffer.ToFloat().ToSingleSided(SampleRate, 2048);
+
+            Assert.Equal(100, Array.IndexOf(spectrum, spectrum.Max()));
+            var db = MathUtils.PsdToDb(MathUtils.ConvertToPsd(spectrum, new TorviLor.Audio.Model.Range { From = 95, To = 105 }), SampleRate, 2048);
+            Assert.InRange(db, -0.1, 0.1);
+        }
+    }
+}
