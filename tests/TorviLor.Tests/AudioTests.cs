@@ -6,6 +6,7 @@ namespace TorviLor.Tests
     using System.Linq;
     using System.Net.Http;
     using System.Threading;
+    using System.Threading.Tasks;
 
     using Bhaptics.Tact;
 
@@ -28,7 +29,7 @@ namespace TorviLor.Tests
     /// socket /v2/audio_to_haptic, the HTTP switch, and the arithmetic underneath.
     /// </summary>
     [Collection("App")]
-    public class AudioTests
+    public class AudioTests : IDisposable
     {
         private const int SampleRate = 48000; // the stand-in output device's rate
 
@@ -37,6 +38,12 @@ namespace TorviLor.Tests
         public AudioTests()
         {
             // Bundled presets (music first), vest and arms on, no delay, switched off.
+            _config.ResetConfig();
+        }
+
+        public void Dispose()
+        {
+            // The store outlives the run (user.config).
             _config.ResetConfig();
         }
 
@@ -80,11 +87,13 @@ namespace TorviLor.Tests
                 Assert.True(SpinWait.SpinUntil(() => audioFrames >= 10, 3000));
                 Assert.Empty(driven.Keys);
 
-                // 2 s of 1400 Hz, in band 7 (1148-1641 Hz), at half scale on the left channel.
+                // 2 s of 1400 Hz, in band 7 (1148-1641 Hz), at half scale on the left channel. It
+                // fades in over 0.1 s: an abrupt onset would also reach the bass bands.
                 var samples = new float[SampleRate * 2 * 2];
                 for (var i = 0; i < SampleRate * 2; i++)
                 {
-                    samples[2 * i] = (float) (0.5 * Math.Sin(2 * Math.PI * 1400 * i / SampleRate));
+                    var fade = 0.5 - 0.5 * Math.Cos(Math.PI * Math.Min(i, SampleRate / 10) / (SampleRate / 10));
+                    samples[2 * i] = (float) (0.5 * fade * Math.Sin(2 * Math.PI * 1400 * i / SampleRate));
                 }
 
                 AppCtx.Get<AudioDeviceWatcher>().Devices[0].Play(samples);
@@ -119,22 +128,31 @@ namespace TorviLor.Tests
                 Assert.Equal(new[] { "default-fps", "default-vr" }, config["settings"].Select(s => (string) s["id"]));
                 Assert.Equal("default-vr", (string) config["currentId"]);
                 Assert.Equal(1, _config.ConfigIndex);
+
+                // The last preset is kept, and so is a valid selection. ChangeMode's reply, the
+                // only one without shouldUpdate, marks the end.
+                client.Send(@"{""messageType"":""RemoveConfig"",""message"":""default-fps""}");
+                client.Send(@"{""messageType"":""RemoveConfig"",""message"":""default-vr""}");
+                client.Send(@"{""messageType"":""ChangeMode"",""message"":""0""}");
+                config = WaitForConfig(client, c => !(bool) c["shouldUpdate"] && c["settings"].Count() == 1);
+                Assert.Equal("default-vr", (string) config["currentId"]);
+                Assert.Equal(0, _config.ConfigIndex);
             }
         }
 
         [Fact]
-        public void HttpSwitchesOnWithAPresetAndOff()
+        public async Task HttpSwitchesOnWithAPresetAndOff()
         {
             using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:15881/v1/api/audio-to-haptic/") })
             {
-                var configurations = JArray.Parse(http.GetStringAsync("configurations").Result);
+                var configurations = JArray.Parse(await http.GetStringAsync("configurations"));
                 Assert.Equal("FPS", (string) configurations[1]["name"]);
 
-                Assert.Equal("success", http.GetStringAsync("on?conf-index=1").Result);
+                Assert.Equal("success", await http.GetStringAsync("on?conf-index=1"));
                 Assert.True(_config.IsEnable);
                 Assert.Equal("default-fps", _config.Current.Id);
 
-                Assert.Equal("success", http.GetStringAsync("off").Result);
+                Assert.Equal("success", await http.GetStringAsync("off"));
                 Assert.False(_config.IsEnable);
             }
         }

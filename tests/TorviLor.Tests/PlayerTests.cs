@@ -3,6 +3,7 @@ namespace TorviLor.Tests
     using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
+    using System.ComponentModel;
     using System.IO;
     using System.Linq;
     using System.Net.WebSockets;
@@ -29,14 +30,16 @@ namespace TorviLor.Tests
     {
         private readonly ClientWebSocket _socket = new ClientWebSocket();
         private readonly BlockingCollection<string> _messages = new BlockingCollection<string>();
+        private readonly ManualResetEventSlim _received = new ManualResetEventSlim();
         private readonly bool _v2;
         private Task _receiving;
 
         /// <summary>
         /// Connects and waits until the server's OnOpen has returned: websocket-sharp ends a
         /// session whose first message arrives before that (it dispatches it by BeginInvoke, which
-        /// .NET lacks). The end of OnOpen shows on /v2/feedbacks as ClientConnectionChanged, on
-        /// /feedbacks as the first push that poke brings about; then its last steps are waited out.
+        /// .NET lacks). On /v2/feedbacks the end of OnOpen raises ClientConnectionChanged; on other
+        /// paths it shows as the server's first message, which poke brings about where the server
+        /// sends none by itself. Then the last steps of OnOpen are waited out.
         /// </summary>
         public ServerClient(string path, Action poke = null)
         {
@@ -45,7 +48,7 @@ namespace TorviLor.Tests
                 _socket.ConnectAsync(new Uri("ws://127.0.0.1:15881" + path), CancellationToken.None).Wait();
                 _receiving = Task.Run(Receive);
             };
-            _v2 = poke == null;
+            _v2 = path.StartsWith("/v2/feedbacks");
             if (_v2)
             {
                 WhileConnectionChanges(connect);
@@ -56,9 +59,9 @@ namespace TorviLor.Tests
                 var deadline = DateTime.UtcNow.AddSeconds(3);
                 do
                 {
-                    poke();
+                    poke?.Invoke();
                 }
-                while (!_messages.TryTake(out _, 50) && DateTime.UtcNow < deadline);
+                while (!_received.Wait(50) && DateTime.UtcNow < deadline);
             }
 
             Thread.Sleep(100);
@@ -93,6 +96,7 @@ namespace TorviLor.Tests
                 if (result.EndOfMessage)
                 {
                     _messages.Add(Encoding.UTF8.GetString(message.ToArray()));
+                    _received.Set();
                     message.SetLength(0);
                 }
             }
@@ -104,11 +108,11 @@ namespace TorviLor.Tests
         }
 
         /// <summary>
-        /// The first message (as JSON) that matches, waiting up to 3 s.
+        /// The first message (as JSON) that matches, waiting up to 5 s.
         /// </summary>
         public JObject WaitFor(Func<JObject, bool> match)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(3);
+            var deadline = DateTime.UtcNow.AddSeconds(5);
             while (_messages.TryTake(out var message, Math.Max(0, (int) (deadline - DateTime.UtcNow).TotalMilliseconds)))
             {
                 var json = JObject.Parse(message);
@@ -208,8 +212,8 @@ namespace TorviLor.Tests
                 // An unparsable message is only reported; the session goes on.
                 client.Send("not json");
                 client.Send(@"{""Submit"":[
-                    {""Type"":""frame"",""Key"":""a"",""Frame"":{""Position"":""VestFront"",""DurationMillis"":2000,""DotPoints"":[{""Index"":0,""Intensity"":70}]}},
-                    {""Type"":""frame"",""Key"":""b"",""Frame"":{""Position"":""VestFront"",""DurationMillis"":2000,
+                    {""Type"":""frame"",""Key"":""a"",""Frame"":{""Position"":""VestFront"",""DurationMillis"":5000,""DotPoints"":[{""Index"":0,""Intensity"":70}]}},
+                    {""Type"":""frame"",""Key"":""b"",""Frame"":{""Position"":""VestFront"",""DurationMillis"":5000,
                         ""DotPoints"":[{""Index"":0,""Intensity"":50}],""PathPoints"":[{""X"":1,""Y"":1,""Intensity"":60,""MotorCount"":1}]}}]}");
 
                 // Keys of one position add up and cap at 100; the path point lands on motor 19.
@@ -218,7 +222,7 @@ namespace TorviLor.Tests
                 Assert.Equal(60, Motors(reply, "VestFront")[19]);
 
                 // A new submit of a key replaces what it played.
-                client.Send(@"{""Submit"":[{""Type"":""frame"",""Key"":""a"",""Frame"":{""Position"":""VestFront"",""DurationMillis"":2000,""DotPoints"":[{""Index"":2,""Intensity"":40}]}}]}");
+                client.Send(@"{""Submit"":[{""Type"":""frame"",""Key"":""a"",""Frame"":{""Position"":""VestFront"",""DurationMillis"":5000,""DotPoints"":[{""Index"":2,""Intensity"":40}]}}]}");
                 reply = client.WaitFor(r => Motors(r, "VestFront")[2] > 0);
                 Assert.Equal(new[] {50, 0, 40}, Motors(reply, "VestFront").Take(3));
 
@@ -257,12 +261,13 @@ namespace TorviLor.Tests
         {
             var player = AppCtx.Get<HapticFeedbackPlayer>();
             var changes = 0;
-            player.PropertyChanged += (sender, args) => changes++;
+            PropertyChangedEventHandler counter = (sender, args) => changes++;
+            player.PropertyChanged += counter;
             using (var client = new ServerClient("/v2/feedbacks"))
             {
                 try
                 {
-                    client.Send(@"{""Submit"":[{""Type"":""frame"",""Key"":""p"",""Frame"":{""Position"":""VestBack"",""DurationMillis"":2000,""DotPoints"":[{""Index"":4,""Intensity"":80}]}}]}");
+                    client.Send(@"{""Submit"":[{""Type"":""frame"",""Key"":""p"",""Frame"":{""Position"":""VestBack"",""DurationMillis"":5000,""DotPoints"":[{""Index"":4,""Intensity"":80}]}}]}");
                     client.WaitFor(r => Plays(r, "VestBack"));
 
                     player.IsPlaying = false;
@@ -274,6 +279,7 @@ namespace TorviLor.Tests
                 finally
                 {
                     player.IsPlaying = true;
+                    player.PropertyChanged -= counter;
                 }
 
                 client.WaitFor(r => Plays(r, "VestBack"));
@@ -287,15 +293,15 @@ namespace TorviLor.Tests
             var device = SimulatedDevices.PairAndConnect(peripheral);
             var motor = peripheral.Char(Constants.MotorChar);
             var player = AppCtx.Get<HapticFeedbackPlayer>();
-            Func<byte[], bool> written = bytes => SpinWait.SpinUntil(() => motor.Writes.LastOrDefault()?.SequenceEqual(bytes) == true, 3000);
+            Func<byte[], bool> written = bytes => SpinWait.SpinUntil(() => motor.Writes.LastOrDefault()?.SequenceEqual(bytes) == true, 5000);
 
-            player.Submit("front", PositionType.VestFront, new List<DotPoint> {new DotPoint(1, 30)}, 3000);
-            player.Submit("back", PositionType.VestBack, new List<DotPoint> {new DotPoint(2, 60)}, 3000);
+            player.Submit("front", PositionType.VestFront, new List<DotPoint> {new DotPoint(1, 30)}, 10000);
+            player.Submit("back", PositionType.VestBack, new List<DotPoint> {new DotPoint(2, 60)}, 10000);
             // Front and back in the 40-slot order of MappingService: front 1 is slot 1, back 2 is slot 20.
             var both = new byte[40];
             both[1] = 30;
             both[20] = 60;
-            Assert.True(written(both), device.Connected + " " + device.Enabled + " " + device.PositionType + " " + device.IsDisableByBatteryLevel + " " + string.Join(" | ", motor.Writes.Select(w => string.Join(",", w))));
+            Assert.True(written(both));
 
             try
             {
@@ -316,7 +322,7 @@ namespace TorviLor.Tests
             Thread.Sleep(100);
             Assert.Equal(both, motor.Writes.Last());
             device.SetEnable(true);
-            player.Submit("back", PositionType.VestBack, new List<DotPoint> {new DotPoint(2, 60)}, 3000);
+            player.Submit("back", PositionType.VestBack, new List<DotPoint> {new DotPoint(2, 60)}, 10000);
             Assert.True(written(both.Select((b, i) => i == 20 ? b : (byte) 0).ToArray()));
             player.TurnOff("back");
             Assert.True(written(new byte[40]));

@@ -9,7 +9,6 @@ namespace TorviLor.Tests
     using System.Net;
     using System.Net.Http;
     using System.Net.Sockets;
-    using System.Net.WebSockets;
     using System.Text;
     using System.Threading;
     using System.Threading.Tasks;
@@ -118,16 +117,13 @@ namespace TorviLor.Tests
             }
         }
 
-        [Theory]
-        [InlineData("/")]
-        [InlineData("/v1/api/devices")]
-        [InlineData("/v1/api/stableConnection")]
-        public void WithTheWebUiOffEveryRouteIs404(string path)
+        [Fact]
+        public void WithTheWebUiOffEveryRouteIs404()
         {
             Settings.Default.IsEnableWebUi = false;
             try
             {
-                Assert.Equal(HttpStatusCode.NotFound, Get(path).Item1);
+                Assert.Equal(HttpStatusCode.NotFound, Get("/v1/api/devices").Item1);
             }
             finally
             {

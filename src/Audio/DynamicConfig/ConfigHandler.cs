@@ -81,8 +81,13 @@ namespace TorviLor.Audio.DynamicConfig
                 }
                 else if (message.MessageType == AthMessageType.RemoveConfig)
                 {
-                    // The value returned by RemoveSetting becomes the new selection.
-                    settings.ConfigIndex = settings.RemoveSetting(message.Message);
+                    // The value returned by RemoveSetting becomes the new selection; -1 (the last
+                    // setting is kept) leaves it as it is.
+                    var index = settings.RemoveSetting(message.Message);
+                    if (index >= 0)
+                    {
+                        settings.ConfigIndex = index;
+                    }
                     SendAudioToHapticConfig(true);
                 }
                 else if (message.MessageType == AthMessageType.SelectConfig)
