@@ -26,6 +26,7 @@ namespace TorviLor.WebSocket
         private static readonly List<string> DesignerIds = new List<string>();
         private Int64 lastRequestTime;
         private Timer _timer;
+        private System.Threading.Tasks.Task _opened;
 
         public HapticFeedbackBehavior()
         {
@@ -33,6 +34,13 @@ namespace TorviLor.WebSocket
         }
 
         protected override void OnOpen()
+        {
+            // websocket-sharp drops a session whose first message comes while OnOpen runs (it hands
+            // it on by BeginInvoke, which .NET lacks), so the opening work runs on the pool.
+            _opened = System.Threading.Tasks.Task.Run(Open);
+        }
+
+        private void Open()
         {
             _isConnected = true;
             _hapticFeedbackPlayer.FeedbackChanged += TactosyManagerOnFeedbackChanged;
@@ -65,6 +73,8 @@ namespace TorviLor.WebSocket
 
         protected override void OnClose(CloseEventArgs e)
         {
+            // A close that comes first waits for the opening work that it undoes.
+            System.Threading.Tasks.Task.WaitAny(_opened);
             _isConnected = false;
             if (DesignerIds.Contains(ID))
             {

@@ -33,6 +33,7 @@ namespace TorviLor.WebSocket
         private Timer _timer;
         private AppInfo appInfo;
         private int count;
+        private System.Threading.Tasks.Task _opened;
 
         public PlayerServerBehavior()
         {
@@ -40,6 +41,13 @@ namespace TorviLor.WebSocket
         }
 
         protected override void OnOpen()
+        {
+            // websocket-sharp drops a session whose first message comes while OnOpen runs (it hands
+            // it on by BeginInvoke, which .NET lacks), so the opening work runs on the pool.
+            _opened = System.Threading.Tasks.Task.Run(Open);
+        }
+
+        private void Open()
         {
             _isConnected = true;
             _hapticFeedbackPlayer.FrameChanged += FrameChanged;
@@ -102,6 +110,8 @@ namespace TorviLor.WebSocket
 
         protected override void OnClose(CloseEventArgs e)
         {
+            // A close that comes first waits for the opening work that it undoes.
+            System.Threading.Tasks.Task.WaitAny(_opened);
             // Stopping the timer first keeps the idle check from firing on a closing session. A
             // failure is logged so the rest of the cleanup still runs.
             try

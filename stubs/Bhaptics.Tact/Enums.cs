@@ -28,10 +28,16 @@ namespace Bhaptics.Tact
         FingerGlove
     }
 
+    /// <summary>
+    /// A pattern's mode. Projects spell it either way (the designer writes DOT_MODE and
+    /// PATH_MODE), so both names parse to the same value.
+    /// </summary>
     public enum FeedbackMode
     {
         PathMode,
-        DotMode
+        DotMode,
+        PATH_MODE = PathMode,
+        DOT_MODE = DotMode
     }
 
     /// <summary>

@@ -30,41 +30,17 @@ namespace TorviLor.Tests
     {
         private readonly ClientWebSocket _socket = new ClientWebSocket();
         private readonly BlockingCollection<string> _messages = new BlockingCollection<string>();
-        private readonly ManualResetEventSlim _received = new ManualResetEventSlim();
         private readonly bool _v2;
         private Task _receiving;
 
         /// <summary>
-        /// Connects and waits until the server's OnOpen has returned: websocket-sharp ends a
-        /// session whose first message arrives before that (it dispatches it by BeginInvoke, which
-        /// .NET lacks). On /v2/feedbacks the end of OnOpen raises ClientConnectionChanged; on other
-        /// paths it shows as the server's first message, which poke brings about where the server
-        /// sends none by itself. Then the last steps of OnOpen are waited out.
+        /// Connects and starts receiving; the test then sends at once, as games do.
         /// </summary>
-        public ServerClient(string path, Action poke = null)
+        public ServerClient(string path)
         {
-            Action connect = () =>
-            {
-                _socket.ConnectAsync(new Uri("ws://127.0.0.1:15881" + path), CancellationToken.None).Wait();
-                _receiving = Task.Run(Receive);
-            };
+            _socket.ConnectAsync(new Uri("ws://127.0.0.1:15881" + path), CancellationToken.None).Wait();
+            _receiving = Task.Run(Receive);
             _v2 = path.StartsWith("/v2/feedbacks");
-            if (_v2)
-            {
-                WhileConnectionChanges(connect);
-            }
-            else
-            {
-                connect();
-                var deadline = DateTime.UtcNow.AddSeconds(3);
-                do
-                {
-                    poke?.Invoke();
-                }
-                while (!_received.Wait(50) && DateTime.UtcNow < deadline);
-            }
-
-            Thread.Sleep(100);
         }
 
         private static void WhileConnectionChanges(Action action)
@@ -96,7 +72,6 @@ namespace TorviLor.Tests
                 if (result.EndOfMessage)
                 {
                     _messages.Add(Encoding.UTF8.GetString(message.ToArray()));
-                    _received.Set();
                     message.SetLength(0);
                 }
             }
@@ -154,7 +129,7 @@ namespace TorviLor.Tests
         // Dot mode on the vest front: motor 0 for the first half of 1 s, motor 1 for the second.
         private const string Register = @"{""Register"":[{""Key"":""hit"",""Project"":{
             ""Layout"":{""Layouts"":{""VestFront"":[{""X"":0,""Y"":0},{""X"":0.4,""Y"":0}]}},
-            ""Tracks"":[{""Effects"":[{""StartTime"":0,""OffsetTime"":1000,""Modes"":{""VestFront"":{""Mode"":""DotMode"",""DotMode"":{""DotConnected"":false,""Feedback"":[
+            ""Tracks"":[{""Effects"":[{""StartTime"":0,""OffsetTime"":1000,""Modes"":{""VestFront"":{""Mode"":""DOT_MODE"",""DotMode"":{""DotConnected"":false,""Feedback"":[
                 {""StartTime"":0,""EndTime"":500,""PointList"":[{""Index"":0,""Intensity"":1.0}]},
                 {""StartTime"":500,""EndTime"":1000,""PointList"":[{""Index"":1,""Intensity"":1.0}]}]}}}}]}]}}]}";
 
@@ -240,10 +215,7 @@ namespace TorviLor.Tests
         [Fact]
         public void V1FrameIsAnsweredWithTheMotorValuesOfItsPosition()
         {
-            var player = AppCtx.Get<HapticFeedbackPlayer>();
-            var poke = 0;
-            using (var client = new ServerClient("/feedbacks",
-                () => player.Submit("poke", PositionType.Racket, new List<DotPoint> {new DotPoint(0, ++poke)}, 100)))
+            using (var client = new ServerClient("/feedbacks"))
             {
                 client.Send(@"{""Position"":""Head"",""DurationMillis"":300,""DotPoints"":[{""Index"":2,""Intensity"":70}],""PathPoints"":[{""X"":1,""Y"":0,""Intensity"":30}]}");
 

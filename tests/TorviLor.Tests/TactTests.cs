@@ -28,7 +28,7 @@ namespace TorviLor.Tests
         public void PathModeMovesAlongThePathAndBlendsIntensityByEffectProgress()
         {
             var project = JsonConvert.DeserializeObject<Project>(@"{""Tracks"":[{""Effects"":[{
-                ""StartTime"":0,""OffsetTime"":100,""Modes"":{""Left"":{""Mode"":""PathMode"",""PathMode"":{""Feedback"":[
+                ""StartTime"":0,""OffsetTime"":100,""Modes"":{""Left"":{""Mode"":""PATH_MODE"",""PathMode"":{""Feedback"":[
                     {""PointList"":[{""X"":0,""Y"":0,""Intensity"":0.5,""Time"":0},{""X"":1,""Y"":0,""Intensity"":1,""Time"":100}]}]}}}}]}]}");
 
             var buffered = new BufferedFeedback(project, 20, new MappingService());

@@ -19,6 +19,13 @@ namespace TorviLor.Audio.DynamicConfig
 
         protected override void OnOpen()
         {
+            // websocket-sharp drops a session whose first message comes while OnOpen runs (it hands
+            // it on by BeginInvoke, which .NET lacks), so the opening work runs on the pool.
+            System.Threading.Tasks.Task.Run(Open);
+        }
+
+        private void Open()
+        {
             base.OnOpen();
 
             // Only one editor session is allowed; a later one is closed before anything is sent to
