@@ -17,6 +17,9 @@ namespace TorviLor.Views
         public AudioToHapticSettingView()
         {
             InitializeComponent();
+            // Set here, not only by NewMainWindow afterwards: the box takes its items from Devices,
+            // and without them WPF drops the selection set below.
+            DataContext = App.AudioToHapticViewModel;
             // If this raises SelectionChanged, the matching-DeviceID check in
             // CapturingDeviceChanged returns before the command runs.
             CapturingDevice.SelectedItem = AppCtx.Get<AudioDeviceWatcher>().SelectedDevice;

@@ -30,6 +30,23 @@ namespace TorviLor.Windows
             CategoryList.DataContext = App.CategoryListViewModel;
             AudioToHapticPanel.DataContext = App.AudioToHapticViewModel;
             ChannelVisiblePanel.DataContext = App.ATHChannelVisibleViewModel;
+
+            DevicesTab.Clicked = () => SelectTab(0);
+            SoundTab.Clicked = () => SelectTab(1);
+            SelectTab(GlobalConfigViewModel.Instance.SelectedTabIndex);
+        }
+
+        /// <summary>
+        /// Saves the tab index, shows its panel and collapses the other; 0 is the devices tab,
+        /// 1 sound to haptic.
+        /// </summary>
+        private void SelectTab(int index)
+        {
+            GlobalConfigViewModel.Instance.SelectedTabIndex = index;
+            DevicesTab.IsSelected = index == 0;
+            SoundTab.IsSelected = index == 1;
+            DeviceListPanel.Visibility = index == 0 ? Visibility.Visible : Visibility.Collapsed;
+            SoundPanel.Visibility = index == 1 ? Visibility.Visible : Visibility.Collapsed;
         }
 
         /// <summary>

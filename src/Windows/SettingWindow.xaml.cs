@@ -16,7 +16,12 @@ namespace TorviLor.Windows
         {
             InitializeComponent();
             Instance = this;
-            Closed += (sender, args) => { Instance = null; };
+            // The test's timer outlives this window: reset, so dot mode stops resending motors.
+            Closed += (sender, args) =>
+            {
+                Instance = null;
+                FeedbackTestViewModel.Instance.ResetCommand.Execute(null);
+            };
 
             OverlaySetting.DataContext = App.OverlayViewModel;
             GlobalConfig.DataContext = GlobalConfigViewModel.Instance;
