@@ -1,19 +1,16 @@
-// Stand-in for CSCore's WaveFormat, used because NuGet does not serve CSCore: the sample format a
-// capture delivers.
+// Replacement for CSCore's WaveFormat, used because NuGet does not serve CSCore: the sample rate
+// and channels of what a capture delivers (on Windows, those of NAudio's loopback mix format).
 namespace CSCore
 {
     public class WaveFormat
     {
-        public WaveFormat(int sampleRate, int bitsPerSample, int channels)
+        public WaveFormat(int sampleRate, int channels)
         {
             SampleRate = sampleRate;
-            BitsPerSample = bitsPerSample;
             Channels = channels;
         }
 
         public int SampleRate { get; }
-
-        public int BitsPerSample { get; }
 
         public int Channels { get; }
     }

@@ -1,35 +1,32 @@
-// Stand-in for CSCore's AudioEndpointVolume, used because NuGet does not serve CSCore and there is
-// no Windows audio host here: the master volume and mute state of a stand-in endpoint. As with a
-// real loopback capture, they do not change the captured samples.
+// Replacement for CSCore's AudioEndpointVolume, used because NuGet does not serve CSCore. On
+// Windows it hands on to NAudio.Wasapi: the endpoint's master volume scalar and mute. Elsewhere,
+// with no Windows audio host, it is a stand-in: full volume, not muted. As with a real loopback
+// capture, neither changes the captured samples.
 namespace CSCore.CoreAudioAPI
 {
+    using System;
+
+    using Wasapi = NAudio.CoreAudioApi;
+
     public class AudioEndpointVolume
     {
-        private readonly MMDevice _device;
+        private readonly Wasapi.AudioEndpointVolume _volume;
 
-        private AudioEndpointVolume(MMDevice device)
+        private AudioEndpointVolume(Wasapi.AudioEndpointVolume volume)
         {
-            _device = device;
+            _volume = volume;
         }
 
         public static AudioEndpointVolume FromDevice(MMDevice device)
         {
-            return new AudioEndpointVolume(device);
+            return new AudioEndpointVolume(OperatingSystem.IsWindows() ? device.Endpoint.AudioEndpointVolume : null);
         }
 
         /// <summary>
         /// 0..1.
         /// </summary>
-        public float MasterVolumeLevelScalar
-        {
-            get => _device.MasterVolumeLevelScalar;
-            set => _device.MasterVolumeLevelScalar = value;
-        }
+        public float MasterVolumeLevelScalar => OperatingSystem.IsWindows() ? _volume.MasterVolumeLevelScalar : 1;
 
-        public bool IsMuted
-        {
-            get => _device.IsMuted;
-            set => _device.IsMuted = value;
-        }
+        public bool IsMuted => OperatingSystem.IsWindows() && _volume.Mute;
     }
 }

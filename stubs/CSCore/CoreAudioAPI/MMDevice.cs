@@ -1,17 +1,21 @@
-// Stand-in for CSCore's MMDevice, used because NuGet does not serve CSCore and there is no Windows
-// audio host here: a render endpoint without hardware. Play queues interleaved 32-bit float
-// samples in the endpoint's format; while a loopback capture runs on the endpoint, it plays them
-// out in real time to every capture, and silence once the queue is empty. Samples played while
-// no capture runs are heard by nobody and dropped.
+// Replacement for CSCore's MMDevice, used because NuGet does not serve CSCore. On Windows it wraps
+// an NAudio.Wasapi endpoint (its ID and friendly name), which loopback capture and endpoint volume
+// hand on to. Elsewhere, with no Windows audio host, it is a stand-in: a render endpoint without
+// hardware. Play queues interleaved 32-bit float samples in the endpoint's format; while a loopback
+// capture runs on the endpoint, it plays them out in real time to every capture, and silence once
+// the queue is empty. Samples played while no capture runs are heard by nobody and dropped.
 namespace CSCore.CoreAudioAPI
 {
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
+    using System.Runtime.Versioning;
     using System.Threading;
 
     using CSCore;
     using CSCore.SoundIn;
+
+    using Wasapi = NAudio.CoreAudioApi;
 
     public class MMDevice
     {
@@ -36,15 +40,23 @@ namespace CSCore.CoreAudioAPI
             MixFormat = mixFormat;
         }
 
+        [SupportedOSPlatform("windows")]
+        internal MMDevice(Wasapi.MMDevice endpoint)
+            : this(endpoint.ID, endpoint.FriendlyName, null)
+        {
+            Endpoint = endpoint;
+        }
+
         public string DeviceID { get; }
 
         public string FriendlyName { get; }
 
         internal WaveFormat MixFormat { get; }
 
-        internal float MasterVolumeLevelScalar { get; set; } = 1;
-
-        internal bool IsMuted { get; set; }
+        /// <summary>
+        /// The NAudio endpoint this device hands on to on Windows; null on the stand-in.
+        /// </summary>
+        internal Wasapi.MMDevice Endpoint { get; }
 
         /// <summary>
         /// Queues interleaved samples (MixFormat.Channels per frame) behind those not yet played.
@@ -74,11 +86,6 @@ namespace CSCore.CoreAudioAPI
         {
             lock (_lock)
             {
-                if (_captures.Contains(capture))
-                {
-                    return;
-                }
-
                 _captures.Add(capture);
                 if (_timer == null)
                 {

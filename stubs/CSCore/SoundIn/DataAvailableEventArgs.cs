@@ -1,5 +1,5 @@
-// Stand-in for CSCore's DataAvailableEventArgs, used because NuGet does not serve CSCore: one
-// block of captured bytes.
+// Replacement for CSCore's DataAvailableEventArgs, used because NuGet does not serve CSCore: one
+// block of captured bytes (on Windows, a packet of NAudio.Wasapi's loopback recorder).
 namespace CSCore.SoundIn
 {
     using System;

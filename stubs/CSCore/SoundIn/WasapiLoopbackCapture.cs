@@ -1,16 +1,20 @@
-// Stand-in for CSCore's WasapiLoopbackCapture, used because NuGet does not serve CSCore and there
-// is no Windows audio host here: it captures what a stand-in MMDevice plays (see MMDevice.Play),
-// as interleaved 32-bit float in the device's format, about every 10 ms.
+// Replacement for CSCore's WasapiLoopbackCapture, used because NuGet does not serve CSCore. On
+// Windows it hands on to NAudio.Wasapi: a WasapiRecorder in loopback on the device, in its mix
+// format (interleaved 32-bit float), each packet passed to DataAvailable with this capture as the
+// sender. Elsewhere, with no Windows audio host, it is a stand-in that captures what a stand-in
+// MMDevice plays (see MMDevice.Play), as interleaved 32-bit float in the device's format, about
+// every 10 ms.
 namespace CSCore.SoundIn
 {
     using System;
+    using System.Threading.Tasks;
 
     using CSCore;
     using CSCore.CoreAudioAPI;
 
     public class WasapiLoopbackCapture : IDisposable
     {
-        private MMDevice _attached;
+        private NAudio.Wave.WasapiRecorder _recorder;
 
         /// <summary>
         /// The render endpoint to capture; set before Initialize.
@@ -23,9 +27,13 @@ namespace CSCore.SoundIn
 
         public void Initialize()
         {
-            if (Device == null)
+            if (OperatingSystem.IsWindows())
             {
-                throw new InvalidOperationException("No device to capture.");
+                _recorder = new NAudio.Wave.WasapiRecorderBuilder().WithDevice(Device.Endpoint).WithLoopbackCapture().Build();
+                _recorder.DataAvailable += (buffer, flags, devicePosition, qpcPosition) =>
+                    DataAvailable?.Invoke(this, new DataAvailableEventArgs(buffer.ToArray(), 0, buffer.Length));
+                WaveFormat = new WaveFormat(_recorder.WaveFormat.SampleRate, _recorder.WaveFormat.Channels);
+                return;
             }
 
             WaveFormat = Device.MixFormat;
@@ -33,24 +41,26 @@ namespace CSCore.SoundIn
 
         public void Start()
         {
-            if (WaveFormat == null)
+            if (OperatingSystem.IsWindows())
             {
-                throw new InvalidOperationException("Not initialized.");
+                _recorder.StartRecording();
+                return;
             }
 
-            _attached = Device;
-            _attached.Attach(this);
-        }
-
-        public void Stop()
-        {
-            _attached?.Detach(this);
-            _attached = null;
+            Device.Attach(this);
         }
 
         public void Dispose()
         {
-            Stop();
+            if (OperatingSystem.IsWindows())
+            {
+                // NAudio's Dispose waits for the capture thread, which may be in a DataAvailable
+                // handler waiting for a lock that the caller holds: let it wait elsewhere.
+                Task.Run(_recorder.Dispose);
+                return;
+            }
+
+            Device.Detach(this);
         }
 
         internal void Deliver(float[] samples)
