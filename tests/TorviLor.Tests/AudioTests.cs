@@ -97,11 +97,12 @@ namespace TorviLor.Tests
                 }
 
                 AppCtx.Get<AudioDeviceWatcher>().Devices[0].Play(samples);
-                Assert.True(SpinWait.SpinUntil(() => driven.ContainsKey("VestFront8"), 4000));
+                Assert.True(SpinWait.SpinUntil(() => driven.ContainsKey("VestFront9"), 4000));
                 Thread.Sleep(300);
 
-                // The music preset's left channel puts band 7 on motors 8 and 9 of both vest sides.
-                Assert.Equal(new[] { "VestBack8", "VestBack9", "VestFront8", "VestFront9" }, driven.Keys.OrderBy(k => k));
+                // The music preset's left channel puts band 7 on motor 9 of both vest sides and motor
+                // 2 of the left arm.
+                Assert.Equal(new[] { "ForearmL2", "VestBack9", "VestFront9" }, driven.Keys.OrderBy(k => k));
             }
             finally
             {
