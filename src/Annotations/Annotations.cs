@@ -13,21 +13,12 @@ namespace TorviLor.Annotations
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute { }
 
-    [Flags]
     public enum CollectionAccessType
     {
-        None = 0,
-        Read = 1,
-        ModifyExistingContent = 2,
-        UpdatedContent = ModifyExistingContent | 4
     }
 
     public enum AssertionConditionType
     {
-        IS_TRUE = 0,
-        IS_FALSE = 1,
-        IS_NULL = 2,
-        IS_NOT_NULL = 3
     }
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter)]
     public sealed class RazorSectionAttribute : Attribute { }

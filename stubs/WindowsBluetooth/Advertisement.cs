@@ -12,7 +12,6 @@ namespace Windows.Devices.Bluetooth.Advertisement
 {
     public enum BluetoothLEScanningMode
     {
-        Passive,
         Active
     }
 
@@ -88,12 +87,10 @@ namespace Windows.Devices.Bluetooth.Advertisement
 
         internal void Deliver(SimulatedPeripheral peripheral)
         {
-            // A passive scan gets no scan response, which is where the local name travels.
-            var localName = ScanningMode == BluetoothLEScanningMode.Active ? peripheral.LocalName : "";
             var sections = peripheral.AdvertisementData
                 .Select(section => new BluetoothLEAdvertisementDataSection(section.Key, section.Value)).ToList();
             Received?.Invoke(this, new BluetoothLEAdvertisementReceivedEventArgs(
-                peripheral.Address, peripheral.SignalStrength, new BluetoothLEAdvertisement(localName, sections)));
+                peripheral.Address, peripheral.SignalStrength, new BluetoothLEAdvertisement(peripheral.LocalName, sections)));
         }
     }
 }

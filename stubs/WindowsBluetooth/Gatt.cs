@@ -14,9 +14,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     public enum GattCommunicationStatus
     {
         Success,
-        Unreachable,
-        ProtocolError,
-        AccessDenied
+        Unreachable
     }
 
     public enum GattWriteOption
@@ -27,9 +25,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public enum GattClientCharacteristicConfigurationDescriptorValue
     {
-        None = 0,
-        Notify = 1,
-        Indicate = 2
+        Notify = 1
     }
 
     public sealed class GattDeviceServicesResult

@@ -82,7 +82,7 @@ namespace WindowsBluetooth
 
         public ulong Address { get; }
 
-        public string LocalName { get; set; }
+        public string LocalName { get; }
 
         public short SignalStrength { get; set; } = -60;
 

@@ -8,10 +8,6 @@ namespace TorviLor.Audio.Processing
     /// </summary>
     public interface ISpectrumProvider
     {
-        bool GetFftData(float[] fftResultBuffer, object context);
-
         bool GetFftData(Complex[] fftResultBuffer, object context);
-
-        int GetFftBandIndex(float frequency);
     }
 }
