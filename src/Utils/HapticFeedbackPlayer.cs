@@ -330,30 +330,23 @@ namespace TorviLor.Utils
         /// </summary>
         private void WriteDevices(Dictionary<PositionType, byte[]> frames, Dictionary<PositionType, byte[]> prevFrames)
         {
-            try
+            foreach (var device in AppCtx.Get<DeviceWatcherService>().GetDevices())
             {
-                foreach (var device in AppCtx.Get<DeviceWatcherService>().GetDevices())
+                if (device.Connected != ConnectStatus.Connected || !device.Enabled)
                 {
-                    if (device.Connected != ConnectStatus.Connected || !device.Enabled)
-                    {
-                        continue;
-                    }
-
-                    var bytes = DeviceFrame(device.PositionType, frames);
-                    var before = DeviceFrame(device.PositionType, prevFrames);
-                    if (bytes != null)
-                    {
-                        device.WriteDot(bytes, false);
-                    }
-                    else if (before != null)
-                    {
-                        device.WriteDot(new byte[before.Length], true);
-                    }
+                    continue;
                 }
-            }
-            catch (Exception e)
-            {
-                _logger.Error($"WriteDevices() {e.Message}", e);
+
+                var bytes = DeviceFrame(device.PositionType, frames);
+                var before = DeviceFrame(device.PositionType, prevFrames);
+                if (bytes != null)
+                {
+                    device.WriteDot(bytes, false);
+                }
+                else if (before != null)
+                {
+                    device.WriteDot(new byte[before.Length], true);
+                }
             }
         }
 

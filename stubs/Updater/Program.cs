@@ -17,16 +17,10 @@ namespace Updater
     {
         private static int Main(string[] args)
         {
-            if (args.Length < 3)
-            {
-                Console.Error.WriteLine("Updater <program> <new files folder> <restart: True|False> [<Base64 arguments>]");
-                return 2;
-            }
-
             var programPath = Path.GetFullPath(args[0]);
             var sourceFolder = Path.GetFullPath(args[1]);
             var restart = bool.Parse(args[2]);
-            var restartArguments = args.Length > 3 ? Encoding.UTF8.GetString(Convert.FromBase64String(args[3])) : "";
+            var restartArguments = Encoding.UTF8.GetString(Convert.FromBase64String(args[3]));
 
             WaitForExit(programPath);
 

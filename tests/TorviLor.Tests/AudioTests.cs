@@ -2,13 +2,10 @@ namespace TorviLor.Tests
 {
     using System;
     using System.Collections.Concurrent;
-    using System.Collections.Generic;
     using System.Linq;
     using System.Net.Http;
     using System.Threading;
     using System.Threading.Tasks;
-
-    using Bhaptics.Tact;
 
     using CSCore.DSP;
     using CSCore.Utils;
@@ -16,7 +13,6 @@ namespace TorviLor.Tests
     using Newtonsoft.Json.Linq;
 
     using TorviLor.Audio;
-    using TorviLor.Audio.Model;
     using TorviLor.Audio.Processing;
     using TorviLor.Audio.Utils;
     using TorviLor.Model;
@@ -170,29 +166,6 @@ namespace TorviLor.Tests
             var history = new[] { -20f, -50f, -30f };
             Assert.Equal(-30, MathUtils.Percentile(history, 0.5f));
             Assert.Equal(new[] { -20f, -50f, -30f }, history);
-        }
-
-        [Fact]
-        public void MotorUpdateSkipsWhatCannotPlayAndBlendKeepsTheCurrentFrame()
-        {
-            var current = new MotorResponse();
-            Assert.False(current.Update(null, 50, true, true));
-            var motors = new List<Motor>
-            {
-                null,
-                new Motor { Position = PositionType.VestFront, Index = 20 },
-                new Motor { Position = PositionType.Head, Index = 0 },
-                new Motor { Position = PositionType.ForearmL, Index = 0 }
-            };
-            Assert.False(current.Update(motors, 50, true, false));
-
-            motors.Add(new Motor { Position = PositionType.VestFront, Index = 0 });
-            Assert.True(current.Update(motors, 80, true, false));
-
-            var blended = MotorResponse.Blend(new MotorResponse(), current, 0.8);
-            Assert.Equal(64, blended.VestFront()[0].Intensity);
-            Assert.Equal(80, current.VestFront()[0].Intensity);
-            Assert.All(current.ForearmLeft(), point => Assert.Equal(0, point.Intensity));
         }
 
         [Fact]

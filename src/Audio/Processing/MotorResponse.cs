@@ -25,25 +25,14 @@ namespace TorviLor.Audio.Processing
         /// <summary>
         /// Sets each listed motor to at least response (bands that share a motor keep the
         /// strongest). Vest motors count only when vestSupported, arm motors only when
-        /// armSupported; other positions and indexes outside 0..19 are skipped. Returns true if
-        /// any motor was set.
+        /// armSupported. Returns true if any motor was set.
         /// </summary>
         public bool Update(List<Motor> motors, float response, bool vestSupported, bool armSupported)
         {
             var updated = false;
-            if (motors == null)
-            {
-                return false;
-            }
-
             foreach (var motor in motors)
             {
-                if (motor == null || !_values.TryGetValue(motor.Position, out var values)
-                    || motor.Index < 0 || motor.Index >= MotorCount)
-                {
-                    continue;
-                }
-
+                var values = _values[motor.Position];
                 var isVest = motor.Position == PositionType.VestFront || motor.Position == PositionType.VestBack;
                 if (isVest ? !vestSupported : !armSupported)
                 {
