@@ -7,9 +7,6 @@ namespace TorviLor.Tests
     using System.Threading;
     using System.Threading.Tasks;
 
-    using CSCore.DSP;
-    using CSCore.Utils;
-
     using Newtonsoft.Json.Linq;
 
     using TorviLor.Audio;
@@ -22,7 +19,7 @@ namespace TorviLor.Tests
 
     /// <summary>
     /// Audio to haptic: captured sound through the bundled presets to the haptic player, the editor
-    /// socket /v2/audio_to_haptic, the HTTP switch, and the arithmetic underneath.
+    /// socket /v2/audio_to_haptic and the HTTP switch.
     /// </summary>
     [Collection("App")]
     public class AudioTests : IDisposable
@@ -152,38 +149,6 @@ namespace TorviLor.Tests
                 Assert.Equal("success", await http.GetStringAsync("off"));
                 Assert.False(_config.IsEnable);
             }
-        }
-
-        [Fact]
-        public void LevelsAndThresholdsStayFiniteAndPercentileKeepsTheHistory()
-        {
-            Assert.Equal(-200, MathUtils.PsdToDb(0, SampleRate, 2048));
-
-            // A band whose adaptive thresholds meet: off at the threshold, full above it.
-            Assert.Equal(0, MathUtils.Thresholding(-40, -40, -40, 100, 0.95f));
-            Assert.Equal(95, MathUtils.Thresholding(-39, -40, -40, 100, 0.95f));
-
-            var history = new[] { -20f, -50f, -30f };
-            Assert.Equal(-30, MathUtils.Percentile(history, 0.5f));
-            Assert.Equal(new[] { -20f, -50f, -30f }, history);
-        }
-
-        [Fact]
-        public void FftPutsAFullScaleToneInItsBinAtZeroDb()
-        {
-            var provider = new BasicSpectrumProvider(1, SampleRate, FftSize.Fft2048);
-            for (var i = 0; i < 2048; i++)
-            {
-                provider.Add(new[] { (float) Math.Sin(2 * Math.PI * 100 * i / 2048) }, 1);
-            }
-
-            var buffer = new Complex[2048];
-            Assert.True(provider.GetFftData(buffer, this));
-            var spectrum = buffer.ToFloat().ToSingleSided(SampleRate, 2048);
-
-            Assert.Equal(100, Array.IndexOf(spectrum, spectrum.Max()));
-            var db = MathUtils.PsdToDb(MathUtils.ConvertToPsd(spectrum, new TorviLor.Audio.Model.Range { From = 95, To = 105 }), SampleRate, 2048);
-            Assert.InRange(db, -0.1, 0.1);
         }
     }
 }

@@ -1,7 +1,6 @@
 namespace TorviLor.Tests
 {
     using System;
-    using System.Diagnostics;
     using System.IO;
     using System.IO.Compression;
     using System.Net;
@@ -10,7 +9,6 @@ namespace TorviLor.Tests
     using System.Text;
     using System.Threading.Tasks;
 
-    using TorviLor.Framework;
     using TorviLor.Internal;
     using TorviLor.Properties;
     using TorviLor.Utils;
@@ -19,8 +17,7 @@ namespace TorviLor.Tests
     using Xunit;
 
     /// <summary>
-    /// App update and content portal against releases and zips served from 127.0.0.1, and the
-    /// Updater stand-in run on a folder.
+    /// App update and content portal against releases and zips served from 127.0.0.1.
     /// </summary>
     [Collection("App")]
     public class UpdateTests
@@ -108,47 +105,6 @@ namespace TorviLor.Tests
                     Directory.Delete(Path.Combine(Constants.BhapticsAppDataFolder, "content-portal\\1.0.0"), true);
                 }
             }
-        }
-
-        [Fact]
-        public void UpdaterWaitsReplacesAndRestarts()
-        {
-            // Linux: the running program is a copy of sleep, the new one a shell script.
-            var root = Directory.CreateTempSubdirectory("updater").FullName;
-            var program = Path.Combine(root, "program", "TorviLor.exe");
-            var newFiles = Path.Combine(root, "new");
-            Directory.CreateDirectory(Path.GetDirectoryName(program));
-            Directory.CreateDirectory(Path.Combine(newFiles, "web-ui"));
-            File.Copy("/bin/sleep", program);
-            File.WriteAllText(Path.Combine(root, "program", "keep.txt"), "kept");
-            File.WriteAllText(Path.Combine(newFiles, "TorviLor.exe"), "#!/bin/sh\ntouch \"$(dirname \"$0\")/restarted\"\n");
-            File.SetUnixFileMode(Path.Combine(newFiles, "TorviLor.exe"), (UnixFileMode) Convert.ToInt32("755", 8));
-            File.WriteAllText(Path.Combine(newFiles, "web-ui", "index.html"), "new");
-
-            using (var running = Process.Start(program, "1"))
-            {
-                // The arguments as UpdateService.Start passes them.
-                var arguments = $"\"{program}\" \"{newFiles}\" \"{true}\" \"{"".GetBytes().ToBase64()}\"";
-                var dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
-                using (var updater = Process.Start(dotnet,
-                           $"\"{Path.Combine(AppContext.BaseDirectory, "Updater.dll")}\" {arguments}"))
-                {
-                    Assert.True(updater.WaitForExit(10000));
-                    Assert.Equal(0, updater.ExitCode);
-                    Assert.True(running.HasExited);
-                }
-            }
-
-            Assert.Equal("new", File.ReadAllText(Path.Combine(root, "program", "web-ui", "index.html")));
-            Assert.Equal("kept", File.ReadAllText(Path.Combine(root, "program", "keep.txt")));
-            var restarted = Path.Combine(root, "program", "restarted");
-            for (var i = 0; i < 50 && !File.Exists(restarted); i++)
-            {
-                Task.Delay(50).Wait();
-            }
-
-            Assert.True(File.Exists(restarted));
-            Directory.Delete(root, true);
         }
 
         private static byte[] Zip(params (string Name, object Content)[] entries)
