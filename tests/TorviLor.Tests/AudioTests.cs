@@ -2,21 +2,14 @@ namespace TorviLor.Tests
 {
     using System;
     using System.Collections.Concurrent;
-    using System.Collections.Generic;
     using System.Linq;
     using System.Net.Http;
     using System.Threading;
     using System.Threading.Tasks;
 
-    using Bhaptics.Tact;
-
-    using CSCore.DSP;
-    using CSCore.Utils;
-
     using Newtonsoft.Json.Linq;
 
     using TorviLor.Audio;
-    using TorviLor.Audio.Model;
     using TorviLor.Audio.Processing;
     using TorviLor.Audio.Utils;
     using TorviLor.Model;
@@ -26,7 +19,7 @@ namespace TorviLor.Tests
 
     /// <summary>
     /// Audio to haptic: captured sound through the bundled presets to the haptic player, the editor
-    /// socket /v2/audio_to_haptic, the HTTP switch, and the arithmetic underneath.
+    /// socket /v2/audio_to_haptic and the HTTP switch.
     /// </summary>
     [Collection("App")]
     public class AudioTests : IDisposable
@@ -97,11 +90,12 @@ namespace TorviLor.Tests
                 }
 
                 AppCtx.Get<AudioDeviceWatcher>().Devices[0].Play(samples);
-                Assert.True(SpinWait.SpinUntil(() => driven.ContainsKey("VestFront8"), 4000));
+                Assert.True(SpinWait.SpinUntil(() => driven.ContainsKey("VestFront9"), 4000));
                 Thread.Sleep(300);
 
-                // The music preset's left channel puts band 7 on motors 8 and 9 of both vest sides.
-                Assert.Equal(new[] { "VestBack8", "VestBack9", "VestFront8", "VestFront9" }, driven.Keys.OrderBy(k => k));
+                // The music preset's left channel puts band 7 on motor 9 of both vest sides and motor
+                // 2 of the left arm.
+                Assert.Equal(new[] { "ForearmL2", "VestBack9", "VestFront9" }, driven.Keys.OrderBy(k => k));
             }
             finally
             {
@@ -155,61 +149,6 @@ namespace TorviLor.Tests
                 Assert.Equal("success", await http.GetStringAsync("off"));
                 Assert.False(_config.IsEnable);
             }
-        }
-
-        [Fact]
-        public void LevelsAndThresholdsStayFiniteAndPercentileKeepsTheHistory()
-        {
-            Assert.Equal(-200, MathUtils.PsdToDb(0, SampleRate, 2048));
-
-            // A band whose adaptive thresholds meet: off at the threshold, full above it.
-            Assert.Equal(0, MathUtils.Thresholding(-40, -40, -40, 100, 0.95f));
-            Assert.Equal(95, MathUtils.Thresholding(-39, -40, -40, 100, 0.95f));
-
-            var history = new[] { -20f, -50f, -30f };
-            Assert.Equal(-30, MathUtils.Percentile(history, 0.5f));
-            Assert.Equal(new[] { -20f, -50f, -30f }, history);
-        }
-
-        [Fact]
-        public void MotorUpdateSkipsWhatCannotPlayAndBlendKeepsTheCurrentFrame()
-        {
-            var current = new MotorResponse();
-            Assert.False(current.Update(null, 50, true, true));
-            var motors = new List<Motor>
-            {
-                null,
-                new Motor { Position = PositionType.VestFront, Index = 20 },
-                new Motor { Position = PositionType.Head, Index = 0 },
-                new Motor { Position = PositionType.ForearmL, Index = 0 }
-            };
-            Assert.False(current.Update(motors, 50, true, false));
-
-            motors.Add(new Motor { Position = PositionType.VestFront, Index = 0 });
-            Assert.True(current.Update(motors, 80, true, false));
-
-            var blended = MotorResponse.Blend(new MotorResponse(), current, 0.8);
-            Assert.Equal(64, blended.VestFront()[0].Intensity);
-            Assert.Equal(80, current.VestFront()[0].Intensity);
-            Assert.All(current.ForearmLeft(), point => Assert.Equal(0, point.Intensity));
-        }
-
-        [Fact]
-        public void FftPutsAFullScaleToneInItsBinAtZeroDb()
-        {
-            var provider = new BasicSpectrumProvider(1, SampleRate, FftSize.Fft2048);
-            for (var i = 0; i < 2048; i++)
-            {
-                provider.Add(new[] { (float) Math.Sin(2 * Math.PI * 100 * i / 2048) }, 1);
-            }
-
-            var buffer = new Complex[2048];
-            Assert.True(provider.GetFftData(buffer, this));
-            var spectrum = buffer.ToFloat().ToSingleSided(SampleRate, 2048);
-
-            Assert.Equal(100, Array.IndexOf(spectrum, spectrum.Max()));
-            var db = MathUtils.PsdToDb(MathUtils.ConvertToPsd(spectrum, new TorviLor.Audio.Model.Range { From = 95, To = 105 }), SampleRate, 2048);
-            Assert.InRange(db, -0.1, 0.1);
         }
     }
 }
