@@ -43,8 +43,13 @@ namespace TorviLor.WebSocket
         protected override void OnOpen()
         {
             // websocket-sharp drops a session whose first message comes while OnOpen runs (it hands
-            // it on by BeginInvoke, which .NET lacks), so the opening work runs on the pool.
+            // it on by BeginInvoke, which .NET lacks): the opening work runs on the pool, and a
+            // message that came already is handled here.
             _opened = System.Threading.Tasks.Task.Run(Open);
+            foreach (var message in Context.WebSocket.EarlyMessages())
+            {
+                OnMessage(message);
+            }
         }
 
         private void Open()

@@ -20,8 +20,13 @@ namespace TorviLor.Audio.DynamicConfig
         protected override void OnOpen()
         {
             // websocket-sharp drops a session whose first message comes while OnOpen runs (it hands
-            // it on by BeginInvoke, which .NET lacks), so the opening work runs on the pool.
+            // it on by BeginInvoke, which .NET lacks): the opening work runs on the pool, and a
+            // message that came already is handled here.
             System.Threading.Tasks.Task.Run(Open);
+            foreach (var message in Context.WebSocket.EarlyMessages())
+            {
+                OnMessage(message);
+            }
         }
 
         private void Open()
