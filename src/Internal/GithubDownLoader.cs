@@ -103,6 +103,7 @@ namespace TorviLor.Internal
                     {
                         if (response.StatusCode == HttpStatusCode.NotModified)
                             return _cachedPackageVersionUrlMap;
+                        response.EnsureSuccessStatusCode();
 
                         var content = await response.Content.ReadAsStringAsync();
                         var json = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(content);
@@ -117,6 +118,9 @@ namespace TorviLor.Internal
 
                                 //match version
                                 var regVersion = Regex.Match(name, @"(\d+\.\d+(?:\.\d+)?(?:\.\d+)?)");
+                                if (!regVersion.Success) {
+                                    continue;
+                                }
                                 var versionValue = regVersion.Groups[1].Value;
 
                                 if (items == null) {
@@ -134,7 +138,6 @@ namespace TorviLor.Internal
                                 }
                             }
                         }
-                        response.EnsureSuccessStatusCode();
                     }
                 }
             } catch (Exception ex) {

@@ -44,6 +44,29 @@ namespace TorviLor.Tests
             }
         }
 
+        [Theory]
+        [InlineData("nightly")]
+        [InlineData("v2")]
+        public async Task AReleaseNamedWithoutADottedVersionDoesNotHideTheNextOne(string name)
+        {
+            using (var server = new ReleaseServer(Zip(), (name, false, "torviLor-" + name + ".zip"),
+                       ("v1.6.4", false, "torviLor-1.6.4.zip")))
+            {
+                var url = Settings.Default.UpdateApiUrl;
+                Settings.Default.UpdateApiUrl = server.ReleasesUrl;
+                try
+                {
+                    var service = new UpdateService();
+                    Assert.True(await service.IsUpdateNeeded());
+                    Assert.Equal(new Version(1, 6, 4), service.NewVersion.ActualVersion);
+                }
+                finally
+                {
+                    Settings.Default.UpdateApiUrl = url;
+                }
+            }
+        }
+
         [Fact]
         public async Task DownloadUpdateUnzipsTheReleaseForTheUpdater()
         {
@@ -128,7 +151,7 @@ namespace TorviLor.Tests
         }
 
         /// <summary>
-        /// Serves a list with one release at /releases and the zip at any other path.
+        /// Serves a list of releases at /releases and the zip at any other path.
         /// </summary>
         private sealed class ReleaseServer : IDisposable
         {
@@ -137,15 +160,23 @@ namespace TorviLor.Tests
             private readonly byte[] _zip;
 
             public ReleaseServer(string name, bool prerelease, string asset, byte[] zip)
+                : this(zip, (name, prerelease, asset))
+            {
+            }
+
+            /// <summary>
+            /// Lists the releases in the order given, each with one asset.
+            /// </summary>
+            public ReleaseServer(byte[] zip, params (string Name, bool Prerelease, string Asset)[] releases)
             {
                 var probe = new TcpListener(IPAddress.Loopback, 0);
                 probe.Start();
                 var root = $"http://127.0.0.1:{((IPEndPoint) probe.LocalEndpoint).Port}/";
                 probe.Stop();
                 ReleasesUrl = root + "releases";
-                _releases = Encoding.UTF8.GetBytes(
-                    $"[{{\"name\":\"{name}\",\"tag_name\":\"{name}\",\"prerelease\":{prerelease.ToString().ToLower()}," +
-                    $"\"assets\":[{{\"name\":\"{asset}\",\"browser_download_url\":\"{root}{asset}\"}}]}}]");
+                _releases = Encoding.UTF8.GetBytes("[" + string.Join(",", Array.ConvertAll(releases, release =>
+                    $"{{\"name\":\"{release.Name}\",\"tag_name\":\"{release.Name}\",\"prerelease\":{release.Prerelease.ToString().ToLower()}," +
+                    $"\"assets\":[{{\"name\":\"{release.Asset}\",\"browser_download_url\":\"{root}{release.Asset}\"}}]}}")) + "]");
                 _zip = zip;
                 _listener.Prefixes.Add(root);
                 _listener.Start();
