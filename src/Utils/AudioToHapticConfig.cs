@@ -263,8 +263,8 @@ namespace TorviLor.Utils
         public int RemoveSetting(string id)
         {
             // The last remaining setting is never removed. An unknown id removes nothing but still
-            // saves. The return value is always the new last index, for example 2 after removing
-            // one of 4.
+            // saves. The return value is the selection after the removal: the same setting when
+            // another one was removed, for example 1 after removing index 0 while 2 was selected.
             int target = Settings.FindIndex(f => f.Id == id);
             if (target >= 0)
             {
@@ -274,10 +274,14 @@ namespace TorviLor.Utils
                 }
 
                 Settings.RemoveAt(target);
+                if (target < ConfigIndex)
+                {
+                    AudioToHaptic.Default.ConfigIndex--;
+                }
             }
 
             SaveSetting();
-            return Settings.Count - 1;
+            return ConfigIndex;
         }
 
         /// <summary>

@@ -131,6 +131,18 @@ namespace TorviLor.Tests
                 config = WaitForConfig(client, c => !(bool) c["shouldUpdate"] && c["settings"].Count() == 1);
                 Assert.Equal("default-vr", (string) config["currentId"]);
                 Assert.Equal(0, _config.ConfigIndex);
+
+                // Removing a preset before a selected one that isn't the last keeps that selection.
+                _config.ResetConfig();
+                client.Send(@"{""messageType"":""SelectConfig"",""message"":""default-fps""}");
+                WaitForConfig(client, c => (string) c["currentId"] == "default-fps");
+                Assert.Equal(1, _config.ConfigIndex);
+
+                client.Send(@"{""messageType"":""RemoveConfig"",""message"":""default-music""}");
+                config = WaitForConfig(client, c => c["settings"].Count() == 2);
+                Assert.Equal(new[] { "default-fps", "default-vr" }, config["settings"].Select(s => (string) s["id"]));
+                Assert.Equal("default-fps", (string) config["currentId"]);
+                Assert.Equal(0, _config.ConfigIndex);
             }
         }
 
