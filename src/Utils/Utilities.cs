@@ -150,8 +150,8 @@ namespace TorviLor.Utils
             var portAvailable = true;
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
 
-            // Checks only active TCP connections, not listening sockets, so a port that is bound
-            // but idle still counts as available.
+            // Checks active TCP connections and listening sockets, so a port that is bound but
+            // idle counts as taken too.
             TcpConnectionInformation[] tcpConnInfoArray = ipGlobalProperties.GetActiveTcpConnections();
 
             foreach (TcpConnectionInformation tcpi in tcpConnInfoArray)
@@ -161,6 +161,11 @@ namespace TorviLor.Utils
                     portAvailable = false;
                     break;
                 }
+            }
+
+            if (ipGlobalProperties.GetActiveTcpListeners().Any(endPoint => endPoint.Port == port))
+            {
+                portAvailable = false;
             }
 
             return portAvailable;
@@ -224,8 +229,10 @@ namespace TorviLor.Utils
         {
             try
             {
-                return (string) Registry.LocalMachine
-                    .OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion").GetValue("ProductName");
+                using (var key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion"))
+                {
+                    return (string) key.GetValue("ProductName");
+                }
             }
             catch (Exception e)
             {
