@@ -67,9 +67,10 @@ namespace TorviLor.ViewModel
                 Sort();
 
                 // Connect and disconnect events only re-sort. Add and remove change the
-                // collection, so they are marshalled to the UI thread first.
-                deviceWatcher.DeviceConnected += device => { Sort(); };
-                deviceWatcher.DeviceDisconnected += device => { Sort(); };
+                // collection. Each is marshalled to the UI thread first, so a sort never runs
+                // beside another sort or change.
+                deviceWatcher.DeviceConnected += device => { Utilities.RunOnUiThread(this, Sort); };
+                deviceWatcher.DeviceDisconnected += device => { Utilities.RunOnUiThread(this, Sort); };
                 deviceWatcher.DeviceAdded += device =>
                 {
                     Utilities.RunOnUiThread(this, () =>

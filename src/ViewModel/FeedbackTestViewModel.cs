@@ -174,8 +174,10 @@ namespace TorviLor.ViewModel{
 
         private async void Send()
         {
-            
-            if (SelectedDevice == null)
+            // The UI thread may clear the selection while this runs on the timer thread, so it is
+            // read once.
+            var selectedDevice = SelectedDevice;
+            if (selectedDevice == null)
             {
                 return;
             }
@@ -204,7 +206,7 @@ namespace TorviLor.ViewModel{
             
             // On a vest, the left grid drives the front and the right grid drives the back.
             // Coupling sends the left selection to both sides, and the right grid is ignored.
-            if (SelectedDevice.PositionType == PositionType.Vest)
+            if (selectedDevice.PositionType == PositionType.Vest)
             {
                 if (IsFrontBackCoupling)
                 {
@@ -221,7 +223,7 @@ namespace TorviLor.ViewModel{
             {
                 // Devices other than the vest only use the left grid, keyed per device Id, so each
                 // device gets its own feedback entry.
-                player.Submit($"__{SelectedDevice.Id}___", SelectedDevice.PositionType, dotsLeft, 200);
+                player.Submit($"__{selectedDevice.Id}___", selectedDevice.PositionType, dotsLeft, 200);
             }
             
             
