@@ -25,7 +25,7 @@ namespace TorviLor.Views
         {
             InitializeComponent();
             // The timer is created on the first Loaded only. Later loads do not attach
-            // TimerOnElapsed a second time.
+            // TimerOnElapsed a second time, but start the timer again after Unloaded stopped it.
             Timer timer = null;
 
             Loaded += (sender, args) =>
@@ -45,9 +45,9 @@ namespace TorviLor.Views
                     // Stereo reuses x0 and x1, the Left and Right rows.
                     _rectanglesForStereo[0] = x0;
                     _rectanglesForStereo[1] = x1;
-
-                    timer.Start();
                 }
+
+                timer.Start();
             };
 
             Unloaded += (sender, args) => { timer.Stop(); };
