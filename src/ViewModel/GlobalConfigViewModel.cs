@@ -203,17 +203,18 @@ namespace TorviLor.ViewModel
 
             var productName = "TorviLor";
             
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-
-            if (IsRunStartup)
+            using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
             {
-                // Add Application to Startup (current user only)
-                if (rk != null) 
-                    rk.SetValue(productName, System.Environment.ProcessPath);
-            }
-            else
-            {
-                rk?.DeleteValue(productName, false);
+                if (IsRunStartup)
+                {
+                    // Add Application to Startup (current user only)
+                    if (rk != null) 
+                        rk.SetValue(productName, System.Environment.ProcessPath);
+                }
+                else
+                {
+                    rk?.DeleteValue(productName, false);
+                }
             }
         }
     }
