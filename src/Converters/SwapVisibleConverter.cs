@@ -19,14 +19,14 @@ namespace TorviLor.Converters {
             var device = value as TactosyDevice;
             if (device == null) {
                 _logger.Debug($"Convert({value}, {targetType})");
-                return Visibility.Collapsed;
+                return False;
             }
 
             if (device.Connected == ConnectStatus.Connected && device.PositionType.CanChangePosition()) {
-                return Visibility.Visible;
+                return True;
             }
 
-            return Visibility.Collapsed;
+            return False;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {

@@ -48,7 +48,7 @@ namespace TorviLor.Internal
                                 bytesCopied = await source.CopyBufferedToAsync(dest, buffer, cancellationToken);
                                 totalBytesCopied += bytesCopied;
 
-                                if (progress != null)
+                                if (progress != null && totalBytes > 0)
                                 {
                                     var progressValue = (1.0 * totalBytesCopied / totalBytes);
                                     progress.Report(progressValue);

@@ -264,8 +264,10 @@ namespace TorviLor.Utils
         {
             // The last remaining setting is never removed. An unknown id removes nothing but still
             // saves. The return value is the selection after the removal: the same setting when
-            // another one was removed, for example 1 after removing index 0 while 2 was selected.
+            // another one was removed, for example 1 after removing index 0 while 2 was selected,
+            // else the new last index.
             int target = Settings.FindIndex(f => f.Id == id);
+            bool removesSelected = target == ConfigIndex;
             if (target >= 0)
             {
                 if (Settings.Count <= 1)
@@ -281,7 +283,7 @@ namespace TorviLor.Utils
             }
 
             SaveSetting();
-            return ConfigIndex;
+            return removesSelected ? Settings.Count - 1 : ConfigIndex;
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
@@ -18,7 +19,7 @@ namespace TorviLor.Utils
     {
         private readonly ILog _logger = LogManager.GetLogger(typeof(RemoteBypassComponent));
 
-        private Dictionary<string, Connection> connections = new Dictionary<string, Connection>();
+        private ConcurrentDictionary<string, Connection> connections = new ConcurrentDictionary<string, Connection>();
 
         private string fileName = "Remote.json";
 
@@ -85,6 +86,12 @@ namespace TorviLor.Utils
             List<string> remotes = JsonConvert.DeserializeObject<List<string>>(remote);
             foreach (var ip in remotes)
             {
+                // A repeated address keeps its first connection.
+                if (connections.ContainsKey(ip))
+                {
+                    continue;
+                }
+
                 string url = "ws://" + ip + "/feedbacks";
                 var ws = new WebSocketSharp.WebSocket(url);
                 var connection = new Connection();
@@ -116,8 +123,6 @@ namespace TorviLor.Utils
                 // this thread instead.
                 Task.Run(() => ws.Connect());
                 connection.WebSocket = ws;
-                // A repeated address replaces the earlier entry in the map, but its socket stays
-                // open.
                 connections[ip] = connection;
             }
         }

@@ -95,11 +95,10 @@ namespace TorviLor.ViewModel
             try
             {
                 // The parameter must be a boxed int within the list bounds. A bad value is
-                // swallowed, and if the index is out of range the old set stays selected while
-                // SelectedColorSetIndex keeps the new value without any notification.
+                // swallowed, and the old set and its index stay selected.
                 var num = (int)obj;
+                SelectedColorSet = ColorSetList[num];
                 SelectedColorSetIndex = num;
-                SelectedColorSet = ColorSetList[SelectedColorSetIndex];
                 OnPropertyChanged(nameof(SelectedColorSetIndex));
                 OnPropertyChanged(nameof(SelectedColorSet));
             }
