@@ -22,6 +22,11 @@ namespace TorviLor.Dfu
     {
         private static readonly log4net.ILog Logger = log4net.LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
 
+        // Milliseconds the scan waits for the bootloader's advertisement, and a reply from the
+        // device is waited for, before the update fails.
+        private const int ScanTimeout = 30000;
+        private const int ReplyTimeout = 5000;
+
         /// <summary>
         /// Enables indications on the given characteristic, then writes the enter-bootloader
         /// opcode. Nothing is written if the CCCD descriptor cannot be found.
@@ -111,33 +116,42 @@ namespace TorviLor.Dfu
 
         public static async Task DoFirmwareUpdate(ulong id, byte[] initPackates, byte[] firmwareBytes, Action<long, long, string> progress, Action<bool, string> complete)
         {
-            // The first attempt targets the address one above id. If it fails, the advertisement
-            // scan below waits for a device named "DFU_Tact" and retries at its own address.
-            var result = await DoUpdate(id + 1, initPackates, firmwareBytes, progress, complete);
+            // The first attempt targets the address one above id. If it fails, its failure is not
+            // reported: the advertisement scan below waits for a device named "DFU_Tact" and
+            // retries at its own address, and that attempt, or a scan that finds none, reports.
+            var result = await DoUpdate(id + 1, initPackates, firmwareBytes, progress, (ok, message) => { if (ok) complete(ok, message); });
             if (result)
             {
                 Logger.Warn($"Firmare Update with device id : {id}");
             }
             else
             {
+                var found = new TaskCompletionSource<ulong>(TaskCreationOptions.RunContinuationsAsynchronously);
                 var watcher = new BluetoothLEAdvertisementWatcher
                 {
                     ScanningMode = BluetoothLEScanningMode.Active
                 };
-                watcher.Received += async (w, btAdv) =>
+                watcher.Received += (w, btAdv) =>
                 {
                     if (btAdv.Advertisement.LocalName != "DFU_Tact")
                     {
                         return;
                     }
 
-                    // Stopped before updating so that later advertisements do not start a second
-                    // concurrent update.
+                    // Stopped, and only the first address taken, so that later advertisements do
+                    // not start a second concurrent update.
                     watcher.Stop();
                     Logger.Warn(btAdv.Advertisement.LocalName);
-                    await DoUpdate(btAdv.BluetoothAddress, initPackates, firmwareBytes, progress, complete);
+                    found.TrySetResult(btAdv.BluetoothAddress);
                 };
                 watcher.Start();
+                if (await Task.WhenAny(found.Task, Task.Delay(ScanTimeout)) != found.Task)
+                {
+                    watcher.Stop();
+                    complete(false, "Failed to find the device to update");
+                    return;
+                }
+                await DoUpdate(found.Task.Result, initPackates, firmwareBytes, progress, complete);
             }
         }
 
@@ -175,6 +189,10 @@ namespace TorviLor.Dfu
                         }
                     }
                 }
+                else
+                {
+                    s.Dispose();
+                }
             }
 
             if (dfuPacketChar == null || dfuControlChar == null)
@@ -187,10 +205,19 @@ namespace TorviLor.Dfu
             }
 
             var descriptors = await dfuControlChar.GetDescriptorsForUuidAsync(DfuUuids.ClientCharConfig);
-            // Index 0 is taken without checking the status or count, unlike EnterBootloaderMode.
+            if (descriptors.Status != GattCommunicationStatus.Success || descriptors.Descriptors.Count == 0)
+            {
+                Logger.Error($"Descriptors {descriptors.Status}");
+                dfuService.Dispose();
+                device.Dispose();
+                complete.Invoke(false, "Failed to connect to the device to update");
+                return false;
+            }
             var descriptor = descriptors.Descriptors[0];
 
             byte[] notiData = new byte[0];
+            // Released on each notification, so that the page loop below can wait for one.
+            var notified = new SemaphoreSlim(0);
 
             // Only the latest notification is kept; the page loop below reads and clears it.
             dfuControlChar.ValueChanged += (sender, args) =>
@@ -198,6 +225,7 @@ namespace TorviLor.Dfu
                 var dataArr = args.CharacteristicValue.ToArray();
                 Logger.Warn("Changed " + Utilities.ConvertByteArrayToString(dataArr));
                 notiData = dataArr;
+                notified.Release();
             };
 
             progress(100, 0, "Connected to the device");
@@ -210,8 +238,9 @@ namespace TorviLor.Dfu
 
             Logger.Warn($"Write {result2}");
             // Polls the CCCD until it reads back exactly 01 00, so notifications are enabled
-            // before any DFU command is written; this never exits if the device never reports that
-            // value.
+            // before any DFU command is written; the update fails if the device does not report
+            // that value within ReplyTimeout.
+            var deadline = DateTime.UtcNow.AddMilliseconds(ReplyTimeout);
             while (true)
             {
                 readResult = await descriptor.ReadValueAsync(BluetoothCacheMode.Uncached);
@@ -220,6 +249,15 @@ namespace TorviLor.Dfu
                 {
                     break;
                 }
+                if (DateTime.UtcNow > deadline)
+                {
+                    Logger.Error("Read " + Utilities.ConvertByteArrayToString(readData));
+                    dfuService.Dispose();
+                    device.Dispose();
+                    complete.Invoke(false, "Failed to enable notifications on the device");
+                    return false;
+                }
+                await Task.Delay(100);
             }
 
             Thread.Sleep(1000);
@@ -245,10 +283,9 @@ namespace TorviLor.Dfu
             progress(totalSize, totalFinished, "Sending Firmware");
             Thread.Sleep(1000);
             int pageSize = 4096;
-            // The extra iteration covers a partial last page. When the length is an exact multiple
-            // of 4096 (e.g. 8192) it runs a third time with cutSize 0, sending a create request
-            // for an empty object.
-            for (int i = 0; i < firmwareBytes.Length / pageSize + 1; i++)
+            // Rounded up so that a partial last page gets its own iteration, and a length that is
+            // an exact multiple of 4096 (e.g. 8192) no empty one.
+            for (int i = 0; i < (firmwareBytes.Length + pageSize - 1) / pageSize; i++)
             {
                 int offset = pageSize * i;
                 int cutSize = Math.Min(firmwareBytes.Length - offset, pageSize);
@@ -275,11 +312,19 @@ namespace TorviLor.Dfu
                 }
                 await ReadChecksum(dfuControlChar);
                 await WriteExecute(dfuControlChar);
-                // Spins without yielding until the ValueChanged handler stores a notification of
-                // at least two bytes, then resets it below so the next page waits for its own
-                // reply.
+                // Waits until the ValueChanged handler stores a notification of at least two bytes,
+                // then resets it below so the next page waits for its own reply. The update fails
+                // if none comes within ReplyTimeout.
                 while (notiData.Length < 2)
                 {
+                    if (!await notified.WaitAsync(ReplyTimeout))
+                    {
+                        Logger.Error("No reply to page " + i);
+                        dfuService.Dispose();
+                        device.Dispose();
+                        complete.Invoke(false, "Failed to get a reply from the device");
+                        return false;
+                    }
                 }
                 // Index 2 is read after a check that only guarantees two bytes, so the
                 // notification is expected to carry at least three; a non-1 value here is only

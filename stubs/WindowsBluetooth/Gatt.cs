@@ -222,7 +222,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             var status = _owner.Status;
             if (status == GattCommunicationStatus.Success)
             {
-                _characteristic.Descriptors[_uuid] = value.ToArray();
+                _characteristic.ReceiveDescriptor(_uuid, value.ToArray());
             }
 
             return Task.FromResult(status);

@@ -148,6 +148,9 @@ namespace WindowsBluetooth
         /// <summary>Raised on the writer's thread after each write is recorded, so a test can answer it.</summary>
         public event Action<byte[]> Written;
 
+        /// <summary>Raised on the writer's thread after a descriptor write is stored, so a test can answer it.</summary>
+        public event Action<Guid, byte[]> DescriptorWritten;
+
         internal event Action<byte[]> Notified;
 
         /// <summary>Every value written, in order.</summary>
@@ -181,6 +184,12 @@ namespace WindowsBluetooth
 
             Value = value;
             Written?.Invoke(value);
+        }
+
+        internal void ReceiveDescriptor(Guid uuid, byte[] value)
+        {
+            Descriptors[uuid] = value;
+            DescriptorWritten?.Invoke(uuid, value);
         }
     }
 }

@@ -1,6 +1,7 @@
 namespace TorviLor.Tests
 {
     using System;
+    using System.Collections.Generic;
     using System.IO;
     using System.IO.Compression;
     using System.Linq;
@@ -33,6 +34,7 @@ namespace TorviLor.Tests
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _prefix;
         private readonly string _firmwareSite = Settings.Default.FirmwareSite;
+        private readonly List<SimulatedPeripheral> _targets = new List<SimulatedPeripheral>();
 
         public FirmwareTests()
         {
@@ -50,6 +52,11 @@ namespace TorviLor.Tests
         {
             Settings.Default.FirmwareSite = _firmwareSite;
             _listener.Close();
+            foreach (var target in _targets)
+            {
+                // Out of the bootloader: a later test's scan finds only its own DFU target.
+                SimulatedRadio.Register(new SimulatedPeripheral(target.Address, ""));
+            }
         }
 
         private void Serve()
@@ -111,26 +118,44 @@ namespace TorviLor.Tests
             Assert.Equal(expected, device.IsUpdateNeeded);
         }
 
-        [Fact]
-        public async Task GetFirmwareFlashesTheImageInOrder()
+        /// <summary>
+        /// A connected device whose bootloader, once entered, comes up as DFU_Tact at the given
+        /// distance above its address; setup gets the target's control and packet characteristics.
+        /// </summary>
+        private TactosyDevice Updatable(ulong distance, Action<SimulatedCharacteristic, SimulatedCharacteristic> setup)
         {
             var dfu = new Guid("0000FE59-0000-1000-8000-00805F9B34FB");
-            SimulatedCharacteristic control = null;
-            SimulatedCharacteristic packet = null;
             var peripheral = SimulatedDevices.Register("Tactosy", p =>
             {
-                // Entering the bootloader brings up the DFU target one address above.
                 p.AddService(dfu).AddCharacteristic(new Guid("8EC90003-F315-4F60-9FB8-838830DAEA50")).Written += value =>
                 {
-                    var target = new SimulatedPeripheral(p.Address + 1, "DFU_Tact");
+                    var target = new SimulatedPeripheral(p.Address + distance, "DFU_Tact");
                     var service = target.AddService(dfu);
-                    control = service.AddCharacteristic(new Guid("8EC90001-F315-4F60-9FB8-838830DAEA50"));
-                    packet = service.AddCharacteristic(new Guid("8EC90002-F315-4F60-9FB8-838830DAEA50"));
-                    control.Written += request => control.Notify(new byte[] { 0x60, request[0], 0x01 });
+                    setup(service.AddCharacteristic(new Guid("8EC90001-F315-4F60-9FB8-838830DAEA50")),
+                        service.AddCharacteristic(new Guid("8EC90002-F315-4F60-9FB8-838830DAEA50")));
+                    _targets.Add(target);
                     SimulatedRadio.Register(target);
                 };
             });
-            var device = SimulatedDevices.PairAndConnect(peripheral);
+            return SimulatedDevices.PairAndConnect(peripheral);
+        }
+
+        private static void Reply(SimulatedCharacteristic control)
+        {
+            control.Written += request => control.Notify(new byte[] { 0x60, request[0], 0x01 });
+        }
+
+        [Fact]
+        public async Task GetFirmwareFlashesTheImageInOrder()
+        {
+            SimulatedCharacteristic control = null;
+            SimulatedCharacteristic packet = null;
+            // Entering the bootloader brings up the DFU target one address above.
+            var device = Updatable(1, (c, p) =>
+            {
+                (control, packet) = (c, p);
+                Reply(c);
+            });
             Tuple<bool, string> outcome = null;
 
             await AppCtx.Get<FirmwareUpdateService>().GetFirmware(device, (total, done, message) => { },
@@ -139,6 +164,37 @@ namespace TorviLor.Tests
             Assert.Equal(Tuple.Create(true, ""), outcome);
             Assert.Equal(new[] { 1, 3, 4, 1, 3, 4, 1, 3, 4 }, control.Writes.Select(w => (int)w[0]));
             Assert.Equal(InitPacket.Concat(Image), packet.Writes.SelectMany(w => w));
+        }
+
+        [Theory]
+        [InlineData(true, true, true, "")]
+        [InlineData(true, false, false, "Failed to get a reply from the device")]
+        [InlineData(false, true, false, "Failed to enable notifications on the device")]
+        public async Task UpdateAtTheScannedBootloaderGivesOneOutcome(bool enables, bool replies, bool ok, string message)
+        {
+            SimulatedCharacteristic packet = null;
+            // Not one above, so the first attempt finds no device and the scan finds the target.
+            var device = Updatable(0x1001, (control, p) =>
+            {
+                packet = p;
+                if (replies)
+                {
+                    Reply(control);
+                }
+
+                if (!enables)
+                {
+                    control.DescriptorWritten += (uuid, value) => control.Descriptors[uuid] = new byte[] { 0, 0 };
+                }
+            });
+            var outcomes = new List<Tuple<bool, string>>();
+
+            var update = Task.Run(() => AppCtx.Get<FirmwareUpdateService>().GetFirmware(device, (total, done, text) => { },
+                (success, text) => outcomes.Add(Tuple.Create(success, text))));
+
+            Assert.Same(update, await Task.WhenAny(update, Task.Delay(30000)));
+            Assert.Equal(new[] { Tuple.Create(ok, message) }, outcomes);
+            Assert.Equal(ok, packet.Writes.SelectMany(w => w).SequenceEqual(InitPacket.Concat(Image)));
         }
     }
 }
