@@ -58,17 +58,18 @@ namespace TorviLor.Bluetooth
             // released.
             Connected = ConnectStatus.Disconnecting;
             OnPropertyChanged("Connected");
-            // Disposing the services and device may throw if the link is already gone; the error
-            // is logged and the reset below still runs.
-            try
+            // Disposing the services and device may throw if the link is already gone; each is
+            // disposed on its own, the error is logged and the reset below still runs.
+            foreach (var handle in new IDisposable?[] { _motorService, _dfuService, _bluetoothLeDevice })
             {
-                _motorService?.Dispose();
-                _dfuService?.Dispose();
-                _bluetoothLeDevice?.Dispose();
-            }
-            catch (Exception e)
-            {
-                _logger.Error("Dispose() " + e.Message, e);
+                try
+                {
+                    handle?.Dispose();
+                }
+                catch (Exception e)
+                {
+                    _logger.Error("Dispose() " + e.Message, e);
+                }
             }
 
             _motorChar = null;
@@ -274,6 +275,10 @@ namespace TorviLor.Bluetooth
                         _dfuService = service;
                         DfuControlChar =
                             await BluetoothUtilities.GetGattCharacteristic(_dfuService, Dfu.DfuUuids.DfuControlChar);
+                    }
+                    else
+                    {
+                        service.Dispose();
                     }
                 }
 

@@ -23,7 +23,7 @@ namespace TorviLor.Dfu
             using (HttpClient httpClient = new HttpClient())
             {
                 using (var request = new HttpRequestMessage(HttpMethod.Get, requestUri))
-                using (Stream contentStream = await (await httpClient.SendAsync(request)).Content.ReadAsStreamAsync())
+                using (Stream contentStream = await (await httpClient.SendAsync(request)).EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
                 using (Stream stream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     await contentStream.CopyToAsync(stream);
