@@ -80,6 +80,8 @@ namespace TorviLor.WebSocket
         {
             // A close that comes first waits for the opening work that it undoes.
             System.Threading.Tasks.Task.WaitAny(_opened);
+            // The idle check ends with the session; a running timer would keep it alive.
+            _timer.Stop();
             _isConnected = false;
             if (DesignerIds.Contains(ID))
             {

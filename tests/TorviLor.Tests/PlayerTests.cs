@@ -7,6 +7,7 @@ namespace TorviLor.Tests
     using System.IO;
     using System.Linq;
     using System.Net.WebSockets;
+    using System.Reflection;
     using System.Text;
     using System.Threading;
     using System.Threading.Tasks;
@@ -18,6 +19,8 @@ namespace TorviLor.Tests
     using TorviLor.Bluetooth;
     using TorviLor.Utils;
     using TorviLor.WebSocket;
+
+    using WebSocketSharp.Server;
 
     using Xunit;
 
@@ -226,6 +229,24 @@ namespace TorviLor.Tests
                 expected[5] = 30;
                 Assert.Equal(expected, JArray.Parse((string) reply["Values"]).ToObject<int[]>());
             }
+        }
+
+        [Fact]
+        public void V1SessionStopsItsIdleTimerWhenItCloses()
+        {
+            const BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+            var server = (HttpServer) typeof(StudioReceiver).GetField("_webSocketServer", field).GetValue(AppCtx.Get<StudioReceiver>());
+            var sessions = server.WebSocketServices["/feedbacks"].Sessions;
+            var before = sessions.IDs.ToArray();
+            HapticFeedbackBehavior session = null;
+            using (new ServerClient("/feedbacks"))
+            {
+                Assert.True(SpinWait.SpinUntil(() => (session = sessions.Sessions.OfType<HapticFeedbackBehavior>().FirstOrDefault(s => !before.Contains(s.ID))) != null, 3000));
+            }
+
+            // A lone client is never closed by the idle check, so only the close can stop it.
+            var timer = typeof(HapticFeedbackBehavior).GetField("_timer", field);
+            Assert.True(SpinWait.SpinUntil(() => (timer.GetValue(session) as System.Timers.Timer)?.Enabled == false, 3000));
         }
 
         [Fact]
