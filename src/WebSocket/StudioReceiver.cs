@@ -259,8 +259,8 @@ namespace TorviLor.WebSocket
                 {
                     return;
                 }
-                // CurrentModeIndex is 1 whenever the player can do surround, whatever
-                // UseSurroundSetting is.
+                // CurrentModeIndex is 1 only while the player can do surround, which needs
+                // UseSurroundSetting on, so it matches the channels the data sends.
                 string message = JsonSupport.Serialize(new ConfigMessage
                 {
                     Settings = config.Settings,
@@ -330,8 +330,8 @@ namespace TorviLor.WebSocket
         }
 
         /// <summary>
-        /// While _isSending is set, the message is dropped, not queued. The flag is cleared both in
-        /// the completion callback and after the call returns.
+        /// While _isSending is set, the message is dropped, not queued. The flag is cleared in the
+        /// completion callback, or in the catch when the broadcast could not be started.
         /// </summary>
         private void BroadcastMessage(AthMessageType type, string message)
         {
@@ -369,8 +369,8 @@ namespace TorviLor.WebSocket
             catch (Exception e)
             {
                 _logger.Error($"BroadcastMessage() failed to get sessions. {e.Message}", e);
+                _isSending = false;
             }
-            _isSending = false;
         }
 
         public void SendPlayerState()
