@@ -250,13 +250,12 @@ namespace TorviLor.Support
                         double xx = r2 * offPoint.X + (1 - r2) * onPoint.X;
                         double yy = r2 * offPoint.Y + (1 - r2) * onPoint.Y;
 
-                        // The base intensity is blended with the effect-wide ratio, not with r2,
-                        // so it follows the effect's overall progress while the position follows
-                        // the segment. The playback curve returns a 0..1 value that is scaled to
-                        // 0..100.
+                        // The base intensity is blended with r2, like the position, so it matches
+                        // the point reached on the segment; the playback curve then follows the
+                        // effect-wide ratio. It returns a 0..1 value that is scaled to 0..100.
                         int intensity = (int)(DesignerHelper.ApplyPlayback(feedback.PlaybackType,
                                                    ratio,
-                                                   ratio * offPoint.Intensity + (1 - ratio) * onPoint.Intensity)*100);
+                                                   r2 * offPoint.Intensity + (1 - r2) * onPoint.Intensity)*100);
 
 
                         // Points that round down to zero intensity are logged and left out, so

@@ -25,7 +25,7 @@ namespace TorviLor.Tests
         }
 
         [Fact]
-        public void PathModeMovesAlongThePathAndBlendsIntensityByEffectProgress()
+        public void PathModeMovesAlongThePathAndBlendsIntensityAlongTheSegment()
         {
             var project = JsonConvert.DeserializeObject<Project>(@"{""Tracks"":[{""Effects"":[{
                 ""StartTime"":0,""OffsetTime"":100,""Modes"":{""Left"":{""Mode"":""PATH_MODE"",""PathMode"":{""Feedback"":[
