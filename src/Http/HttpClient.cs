@@ -19,7 +19,7 @@ namespace TorviLor.Http
             httpWReq.KeepAlive = false;
             
             var postDataString =
-                postData.Aggregate("", (data, next) => string.Format("{0}&{1}={2}", data, next.Key, HttpUtility.UrlEncode(next.Value)))
+                postData.Aggregate("", (data, next) => string.Format("{0}{1}={2}&", data, next.Key, HttpUtility.UrlEncode(next.Value)))
                     .TrimEnd('&');
 
             httpWReq.ContentLength = Encoding.UTF8.GetByteCount(postDataString);
