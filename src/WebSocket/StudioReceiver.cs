@@ -143,8 +143,8 @@ namespace TorviLor.WebSocket
             }
             catch (InvalidOperationException e)
             {
-                // Start throws when another process already listens on the port, which the check
-                // above (established connections only) does not see. That too is only a notice.
+                // Start throws when another process already listens on the port. That too is only
+                // a notice.
                 _logger.Error($"Port Not Available({DefaultPort}) {e.Message}");
                 ErrorMessageViewModel.Instance?.Notify(Properties.Resources.NotificationAnotherPlayer, MessageType.Error);
             }

@@ -118,6 +118,21 @@ namespace TorviLor.Tests
         }
 
         [Fact]
+        public void APortWithOnlyAListenerIsNotAvailable()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                Assert.False(Utilities.PortAvailable(((IPEndPoint) listener.LocalEndpoint).Port));
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void WithTheWebUiOffEveryRouteIs404()
         {
             Settings.Default.IsEnableWebUi = false;
