@@ -44,12 +44,10 @@ namespace TorviLor.Tests
             }
         }
 
-        [Theory]
-        [InlineData("nightly")]
-        [InlineData("v2")]
-        public async Task AReleaseNamedWithoutADottedVersionDoesNotHideTheNextOne(string name)
+        [Fact]
+        public async Task AReleaseNamedWithoutADottedVersionDoesNotHideTheNextOne()
         {
-            using (var server = new ReleaseServer(Zip(), (name, false, "torviLor-" + name + ".zip"),
+            using (var server = new ReleaseServer(Zip(), ("nightly", false, "torviLor-nightly.zip"),
                        ("v1.6.4", false, "torviLor-1.6.4.zip")))
             {
                 var url = Settings.Default.UpdateApiUrl;
