@@ -164,8 +164,7 @@ namespace TorviLor.Audio.DynamicConfig
 
         private static MessageFormat LoadMessage(string str)
         {
-            var message = str.Deserialize<MessageFormat>();
-            return message;
+            return str.Deserialize<MessageFormat>();
         }
 
         /// <summary>
