@@ -51,8 +51,7 @@ namespace TorviLor.Utils
         {
             // Local wall-clock time, so the value can jump when the clock or daylight saving time
             // changes.
-            var startTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-            return startTime;
+            return DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
         }
 
         public static HapticFeedbackFrame Copy(HapticFeedbackFrame frame)
