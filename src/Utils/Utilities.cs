@@ -58,7 +58,7 @@ namespace TorviLor.Utils
         {
             // Deep copy. New DotPoint and PathPoint objects are built, so changes to the copy do
             // not touch the source frame.
-            HapticFeedbackFrame original = new HapticFeedbackFrame()
+            HapticFeedbackFrame copy = new HapticFeedbackFrame()
             {
                 Position = frame.Position,
                 DotPoints = new List<DotPoint>(),
@@ -66,15 +66,15 @@ namespace TorviLor.Utils
             };
             foreach (var dotPoint in frame.DotPoints)
             {
-                original.DotPoints.Add(new DotPoint(dotPoint.Index, dotPoint.Intensity));
+                copy.DotPoints.Add(new DotPoint(dotPoint.Index, dotPoint.Intensity));
             }
             
             foreach (var pathPoint in frame.PathPoints)
             {
-                original.PathPoints.Add(new PathPoint(pathPoint.X, pathPoint.Y, pathPoint.Intensity));
+                copy.PathPoints.Add(new PathPoint(pathPoint.X, pathPoint.Y, pathPoint.Intensity));
             }
 
-            return original;
+            return copy;
         }
 
         public static string ConvertByteArrayToString(byte[] ba)
