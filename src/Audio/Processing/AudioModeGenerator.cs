@@ -131,7 +131,7 @@ namespace TorviLor.Audio.Processing
 
             var motorValueScale = 0.95f;
 
-            var useAdaptiveThreshold = !conf.UseAdaptiveThreshold;
+            var useFixedThreshold = !conf.UseAdaptiveThreshold;
             var lowThresholdPercentile = conf.AdaptiveLowThreshold;
 
             var buffer = new Complex[fftSize];
@@ -271,7 +271,7 @@ namespace TorviLor.Audio.Processing
                     {
                         float motorResponse;
 
-                        if (useAdaptiveThreshold)
+                        if (useFixedThreshold)
                         {
                             motorResponse = MathUtils.Thresholding(dBFS, subFilter.DbHighThreshold,
                                 subFilter.DbLowThreshold, histogramResponseGain, motorValueScale);
