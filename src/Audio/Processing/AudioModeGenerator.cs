@@ -28,7 +28,7 @@ namespace TorviLor.Audio.Processing
         /// not exceed historySize (150), or the histogram start index goes negative.
         /// </summary>
         public int HistogramSize { get; set; } = 150;
-        public float CurrentDb { get; set; } = -200;
+        public float CurrentDb { get; set; } = MathUtils.MinDb;
         /// <summary>
         /// Runs after every frame that had FFT data. It gets the unclamped per-band levels and the
         /// live dbHistogram array itself.
