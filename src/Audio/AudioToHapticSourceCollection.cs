@@ -143,8 +143,7 @@ namespace TorviLor.Audio
             for (var i = 0; i < _sources.Count; i++)
             {
                 var source = _sources[i];
-                var value = source.GenerateFeedback();
-                values[i] = value;
+                values[i] = source.GenerateFeedback();
                 if (source.IsVibrating)
                 {
                     generated = true;
