@@ -46,8 +46,7 @@ namespace TorviLor.Utils
                 {
                     try
                     {
-                        var data = response.Status;
-                        foreach (var kv in data)
+                        foreach (var kv in response.Status)
                         {
                             string device = kv.Key;
                             List<DotPoint> points = new List<DotPoint>();
