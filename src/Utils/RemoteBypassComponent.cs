@@ -97,7 +97,6 @@ namespace TorviLor.Utils
                 connection.IsConnected = ConnectStatus.Connecting;
                 ws.OnMessage += (sender, e) =>
                 {
-                    var data = e.Data;
                 };
                 // On close the connection is only marked Disconnected. The next Send call is what
                 // starts the reconnect.
@@ -135,7 +134,6 @@ namespace TorviLor.Utils
         {
             foreach (var kv in connections)
             {
-                string key = kv.Key;
                 Connection value = kv.Value;
                 
                 if (value.IsConnected == ConnectStatus.Connected)
