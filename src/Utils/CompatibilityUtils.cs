@@ -47,7 +47,7 @@ namespace TorviLor.Utils
             byte[] nbytes = CompatibilityUtils.ConvertTactosy1ToTactosy2(bytes);
             List<DotPoint> npoints = new List<DotPoint>();
             for (int i = 0; i < 6; i++)
-                npoints.Add(new DotPoint(i, (int)nbytes[i]));
+                npoints.Add(new DotPoint(i, nbytes[i]));
             return npoints;
         }
 
