@@ -46,8 +46,7 @@ namespace TorviLor.Utils
                 {
                     try
                     {
-                        var data = response.Status;
-                        foreach (var kv in data)
+                        foreach (var kv in response.Status)
                         {
                             string device = kv.Key;
                             List<DotPoint> points = new List<DotPoint>();
@@ -98,7 +97,6 @@ namespace TorviLor.Utils
                 connection.IsConnected = ConnectStatus.Connecting;
                 ws.OnMessage += (sender, e) =>
                 {
-                    var data = e.Data;
                 };
                 // On close the connection is only marked Disconnected. The next Send call is what
                 // starts the reconnect.
@@ -136,7 +134,6 @@ namespace TorviLor.Utils
         {
             foreach (var kv in connections)
             {
-                string key = kv.Key;
                 Connection value = kv.Value;
                 
                 if (value.IsConnected == ConnectStatus.Connected)

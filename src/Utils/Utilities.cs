@@ -51,15 +51,14 @@ namespace TorviLor.Utils
         {
             // Local wall-clock time, so the value can jump when the clock or daylight saving time
             // changes.
-            var startTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-            return startTime;
+            return DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
         }
 
         public static HapticFeedbackFrame Copy(HapticFeedbackFrame frame)
         {
             // Deep copy. New DotPoint and PathPoint objects are built, so changes to the copy do
             // not touch the source frame.
-            HapticFeedbackFrame original = new HapticFeedbackFrame()
+            HapticFeedbackFrame copy = new HapticFeedbackFrame()
             {
                 Position = frame.Position,
                 DotPoints = new List<DotPoint>(),
@@ -67,15 +66,15 @@ namespace TorviLor.Utils
             };
             foreach (var dotPoint in frame.DotPoints)
             {
-                original.DotPoints.Add(new DotPoint(dotPoint.Index, dotPoint.Intensity));
+                copy.DotPoints.Add(new DotPoint(dotPoint.Index, dotPoint.Intensity));
             }
             
             foreach (var pathPoint in frame.PathPoints)
             {
-                original.PathPoints.Add(new PathPoint(pathPoint.X, pathPoint.Y, pathPoint.Intensity));
+                copy.PathPoints.Add(new PathPoint(pathPoint.X, pathPoint.Y, pathPoint.Intensity));
             }
 
-            return original;
+            return copy;
         }
 
         public static string ConvertByteArrayToString(byte[] ba)

@@ -28,7 +28,7 @@ namespace TorviLor.Audio.Processing
         /// not exceed historySize (150), or the histogram start index goes negative.
         /// </summary>
         public int HistogramSize { get; set; } = 150;
-        public float CurrentDb { get; set; } = -200;
+        public float CurrentDb { get; set; } = MathUtils.MinDb;
         /// <summary>
         /// Runs after every frame that had FFT data. It gets the unclamped per-band levels and the
         /// live dbHistogram array itself.
@@ -131,7 +131,7 @@ namespace TorviLor.Audio.Processing
 
             var motorValueScale = 0.95f;
 
-            var useAdaptiveThreshold = !conf.UseAdaptiveThreshold;
+            var useFixedThreshold = !conf.UseAdaptiveThreshold;
             var lowThresholdPercentile = conf.AdaptiveLowThreshold;
 
             var buffer = new Complex[fftSize];
@@ -271,7 +271,7 @@ namespace TorviLor.Audio.Processing
                     {
                         float motorResponse;
 
-                        if (useAdaptiveThreshold)
+                        if (useFixedThreshold)
                         {
                             motorResponse = MathUtils.Thresholding(dBFS, subFilter.DbHighThreshold,
                                 subFilter.DbLowThreshold, histogramResponseGain, motorValueScale);
