@@ -88,24 +88,22 @@ namespace TorviLor.Dfu
                                 
                                 Logger.Warn($"{manifest.GetType()}");
                                 Logger.Info($"{bin} {dat}");
-                                // binEntry actually holds the dat_file (init packet) and datEntry
-                                // below holds the bin_file; the names are swapped, not the data.
-                                var binEntry = zipArchive.GetEntry(dat.ToString());
-                                using (var binStream = binEntry.Open())
+                                var datEntry = zipArchive.GetEntry(dat.ToString());
+                                using (var datStream = datEntry.Open())
                                 {
                                     // A deflated entry's stream has no Length, so the entry's
                                     // size is used, and reading goes on until the buffer is full.
-                                    initByte = new byte[binEntry.Length];
-                                    binStream.ReadExactly(initByte, 0, (int)binEntry.Length);
+                                    initByte = new byte[datEntry.Length];
+                                    datStream.ReadExactly(initByte, 0, (int)datEntry.Length);
                                     Logger.Warn($"{Utilities.ConvertByteArrayToString(initByte)}");
                                 }
-                                var datEntry = zipArchive.GetEntry(bin.ToString());
-                                using (var datStream = datEntry.Open())
+                                var binEntry = zipArchive.GetEntry(bin.ToString());
+                                using (var binStream = binEntry.Open())
                                 {
-                                    fwBinaryBytes = new byte[datEntry.Length];
-                                    datStream.ReadExactly(fwBinaryBytes, 0, (int)datEntry.Length);
+                                    fwBinaryBytes = new byte[binEntry.Length];
+                                    binStream.ReadExactly(fwBinaryBytes, 0, (int)binEntry.Length);
                                 }
-                                Logger.Info($"{datEntry}");
+                                Logger.Info($"{binEntry}");
                             }
                         }
                     }
