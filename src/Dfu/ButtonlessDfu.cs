@@ -181,7 +181,7 @@ namespace TorviLor.Dfu
                         {
                             dfuPacketChar = c;
                         }
-                        else if (c.Uuid == DfuUuids.DfuControlChar2)
+                        else if (c.Uuid == DfuUuids.DfuControlPointChar)
                         {
                             dfuControlChar = c;
                         }
