@@ -231,10 +231,10 @@ namespace TorviLor.Dfu
             Logger.Warn("Read " + Utilities.ConvertByteArrayToString(readResult.Value.ToArray()));
             // 01 00 is the little-endian CCCD value that enables notifications on the control
             // characteristic.
-            byte[] result = new byte[] { 0x01, 0x00 };
-            var result2 = await descriptor.WriteValueAsync(result.AsBuffer());
+            byte[] notifyValue = new byte[] { 0x01, 0x00 };
+            var writeResult = await descriptor.WriteValueAsync(notifyValue.AsBuffer());
 
-            Logger.Warn($"Write {result2}");
+            Logger.Warn($"Write {writeResult}");
             // Polls the CCCD until it reads back exactly 01 00, so notifications are enabled
             // before any DFU command is written; the update fails if the device does not report
             // that value within ReplyTimeout.
@@ -243,7 +243,7 @@ namespace TorviLor.Dfu
             {
                 readResult = await descriptor.ReadValueAsync(BluetoothCacheMode.Uncached);
                 byte[] readData = readResult.Value.ToArray();
-                if (readData.Length == 2 && readData[0] == result[0] && readData[1] == result[1])
+                if (readData.Length == 2 && readData[0] == notifyValue[0] && readData[1] == notifyValue[1])
                 {
                     break;
                 }
