@@ -126,7 +126,7 @@ namespace TorviLor.Http
             }
             else if (path.Equals("/v1/api/pair"))
             {
-                var device = GetIdFromRequestParam(req);
+                var device = GetDeviceFromRequestParam(req);
                 if (device != null && !device.Paired)
                 {
                     device.Pair();
@@ -143,7 +143,7 @@ namespace TorviLor.Http
             }
             else if (path.Equals("/v1/api/unpair"))
             {
-                var device = GetIdFromRequestParam(req);
+                var device = GetDeviceFromRequestParam(req);
                 if (device != null && device.Paired)
                 {
                     device.Unpair();
@@ -171,7 +171,7 @@ namespace TorviLor.Http
             }
             else if (path.Equals("/v1/api/ping"))
             {
-                var tactosyDevice = GetIdFromRequestParam(req);
+                var tactosyDevice = GetDeviceFromRequestParam(req);
                 if (tactosyDevice != null && tactosyDevice.Connected == ConnectStatus.Connected)
                 {
                     System.Threading.Tasks.Task.Run(async () =>
@@ -191,7 +191,7 @@ namespace TorviLor.Http
             } 
             else if (path.Equals("/v1/api/enable"))
             {
-                var device = GetIdFromRequestParam(req);
+                var device = GetDeviceFromRequestParam(req);
                 if (device != null && device.Paired)
                 {
                     device.SetEnable(true);
@@ -208,7 +208,7 @@ namespace TorviLor.Http
             }
             else if (path.Equals("/v1/api/disable"))
             {
-                var device = GetIdFromRequestParam(req);
+                var device = GetDeviceFromRequestParam(req);
                 if (device != null && device.Paired)
                 {
                     device.SetEnable(false);
@@ -296,7 +296,7 @@ namespace TorviLor.Http
             }
             else if (path.Equals("/v1/api/position"))
             {
-                var tactosyDevice = GetIdFromRequestParam(req);
+                var tactosyDevice = GetDeviceFromRequestParam(req);
                 if (tactosyDevice != null && tactosyDevice.Paired && tactosyDevice.DeviceType.CandidatePositions.Count > 1)
                 {
                     var types = tactosyDevice.DeviceType.CandidatePositions;
@@ -362,7 +362,7 @@ namespace TorviLor.Http
             return defaultValue;
         }
 
-        private TactosyDevice GetIdFromRequestParam(HttpListenerRequest req)
+        private TactosyDevice GetDeviceFromRequestParam(HttpListenerRequest req)
         {
             try
             {
