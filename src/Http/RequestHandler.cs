@@ -315,11 +315,11 @@ namespace TorviLor.Http
                             || tactosyDevice.PositionType == Bhaptics.Tact.PositionType.VestFront
                             || tactosyDevice.PositionType == Bhaptics.Tact.PositionType.FingerGlove)
                         {
-                            await tactosyDevice.ChangeColor((byte) 3);
+                            await tactosyDevice.ChangeColor(3);
                         }
                         else
                         {
-                            await tactosyDevice.ChangeColor((byte) 1);
+                            await tactosyDevice.ChangeColor(1);
                         }
 
                         await tactosyDevice.Ping(500);
