@@ -130,7 +130,7 @@ namespace TorviLor.WebSocket
             // Widened to ints so the values serialize as a number array instead of a Base64
             // string.
             var byteInts = new int[bytes.Length];
-            for (int i=0;i<bytes.Length;i++) byteInts[i] = (int)bytes[i];
+            for (int i=0;i<bytes.Length;i++) byteInts[i] = bytes[i];
             
             // Values is a JSON string nested inside the outer object, and Position is the enum's
             // numeric value, e.g. {"Position":"2","Values":"[0,100]"}.
