@@ -48,7 +48,7 @@ namespace TorviLor.WebSocket
         private void Open()
         {
             _isConnected = true;
-            _hapticFeedbackPlayer.FeedbackChanged += TactosyManagerOnFeedbackChanged;
+            _hapticFeedbackPlayer.FeedbackChanged += HapticFeedbackPlayerOnFeedbackChanged;
             lastRequestTime = Utilities.GetCurrentMillis();
             // Every 10 seconds the session checks for silence. An idle session is closed only
             // while more than one session is active, so a lone client is kept open.
@@ -88,7 +88,7 @@ namespace TorviLor.WebSocket
                 DesignerIds.Remove(ID);
             }
             _logger.Warn($"OnClose({ID}). {e.Reason}");
-            _hapticFeedbackPlayer.FeedbackChanged -= TactosyManagerOnFeedbackChanged;
+            _hapticFeedbackPlayer.FeedbackChanged -= HapticFeedbackPlayerOnFeedbackChanged;
             base.OnClose(e);
         }
 
@@ -116,7 +116,7 @@ namespace TorviLor.WebSocket
         /// Runs on every feedback change. Nothing is sent unless the client has sent something in
         /// the last 5 seconds.
         /// </summary>
-        private void TactosyManagerOnFeedbackChanged(PositionType pos, byte[] bytes)
+        private void HapticFeedbackPlayerOnFeedbackChanged(PositionType pos, byte[] bytes)
         {
             if (!_isConnected)
             {
