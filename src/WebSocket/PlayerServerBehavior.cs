@@ -343,32 +343,32 @@ namespace TorviLor.WebSocket
             }
 
             _isSending = true;
-            var abc = new List<string>();
+            var registeredKeys = new List<string>();
             // Strips this session's ID from each key so the client sees the names it sent, e.g.
             // "abchit" becomes "hit". Sorting gives a stable order for the duplicate check below.
             foreach (var x in response.RegisteredKeys)
             {
                 var k = x.Replace(ID, "");
-                abc.Add(k);
+                registeredKeys.Add(k);
             }
 
-            abc.Sort();
+            registeredKeys.Sort();
 
-            var def = new List<string>();
+            var activeKeys = new List<string>();
             foreach (var x in response.ActiveKeys)
             {
                 var k = x.Replace(ID, "");
-                def.Add(k);
+                activeKeys.Add(k);
             }
-            def.Sort();
+            activeKeys.Sort();
 
             var deviceWatcher = AppCtx.Get<DeviceWatcherService>();
             
             var res =  new PlayerResponse()
             {
                 Status =response.Status,
-                ActiveKeys=def,
-                RegisteredKeys = abc,
+                ActiveKeys=activeKeys,
+                RegisteredKeys = registeredKeys,
                 ConnectedDeviceCount = deviceWatcher.ConnectedCount,
                 ConnectedPositions = deviceWatcher.ConnectedPositions
             };
