@@ -236,7 +236,7 @@ namespace TorviLor.WebSocket
                                     else
                                     {
                                         RotationOption rotationOption = null;
-                                        var scaleOption = null as ScaleOption;
+                                        ScaleOption scaleOption = null;
                                         // An option may arrive as a JSON object (JToken) or as a
                                         // string that holds JSON. Both forms are accepted.
                                         if (parametersDict.ContainsKey("rotationOption"))
