@@ -127,7 +127,7 @@ namespace TorviLor.WebSocket
             }
 
             HttpServer webSocketServer = new HttpServer(DefaultPort);
-            RequestHandler httpServer = new RequestHandler(webSocketServer);
+            RequestHandler requestHandler = new RequestHandler(webSocketServer);
 
             // Paths must match the strings used in the lookups below. Studio broadcasts and
             // session counts use /v2/audio_to_haptic, and ActiveCountChanged uses /v2/feedbacks.
