@@ -111,7 +111,7 @@ namespace TorviLor.WebSocket
 
         public event Action ClientConnectionChanged;
 
-        public void RaiseMyEvent()
+        public void RaiseClientConnectionChanged()
         {
             ClientConnectionChanged?.Invoke();
         }
@@ -416,7 +416,7 @@ namespace TorviLor.WebSocket
                 }
                 // Counts only active sessions on /v2/feedbacks, not studio sessions.
                 ActiveSessionCount = service.Sessions.ActiveIDs.Count();
-                RaiseMyEvent();
+                RaiseClientConnectionChanged();
             }
             catch (Exception e)
             {
