@@ -283,8 +283,7 @@ namespace TorviLor.WebSocket
         {
             try
             {
-                var sessions = _webSocketServer?.WebSocketServices["/v2/audio_to_haptic"].Sessions.Count;
-                return sessions;
+                return _webSocketServer?.WebSocketServices["/v2/audio_to_haptic"].Sessions.Count;
             }
             catch (Exception e)
             {
