@@ -127,9 +127,8 @@ namespace TorviLor.Support
                     if (points != null)
                     {
 
-                        foreach (var key1 in points.Keys)
+                        foreach (PositionType type in points.Keys)
                         {
-                            PositionType type = key1;
                             List<DotPoint> list = points[type];
 
                             List<DotPoint> prev;
