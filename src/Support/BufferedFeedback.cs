@@ -202,7 +202,7 @@ namespace TorviLor.Support
         private Dictionary<PositionType, List<DotPoint>> ProcessPathType(PathMode effect, long timeMillis,
            double ratio, PositionType type, RotationOption option)
         {
-            Dictionary<PositionType, List<DotPoint>> _playingPoints = new Dictionary<PositionType, List<DotPoint>>();
+            Dictionary<PositionType, List<DotPoint>> positionToDotPoints = new Dictionary<PositionType, List<DotPoint>>();
             Dictionary<PositionType, List<PathPoint>> positionToPathPoint = new Dictionary<PositionType, List<PathPoint>>();
 
             foreach (PathModeObjectCollection feedback in effect.Feedback)
@@ -274,15 +274,15 @@ namespace TorviLor.Support
 
             foreach (var key in positionToPathPoint.Keys)
             {
-                _playingPoints[key] = _mappingService.GetMapping(key, positionToPathPoint[key]);
+                positionToDotPoints[key] = _mappingService.GetMapping(key, positionToPathPoint[key]);
             }
 
-            return _playingPoints;
+            return positionToDotPoints;
         }
 
         private Dictionary<PositionType, List<DotPoint>> ProcessDotMode(int offsetTime, DotMode effect, double ratio, PositionType type, RotationOption option)
         {
-            Dictionary<PositionType, List<DotPoint>> _playingPoints = new Dictionary<PositionType, List<DotPoint>>();
+            Dictionary<PositionType, List<DotPoint>> positionToDotPoints = new Dictionary<PositionType, List<DotPoint>>();
             Dictionary<PositionType, List<PathPoint>> positionToPathPoint = new Dictionary<PositionType, List<PathPoint>>();
             DotModeObjectCollection[] dots = effect.Feedback;
 
@@ -339,10 +339,10 @@ namespace TorviLor.Support
 
                 foreach (var key in positionToPathPoint.Keys)
                 {
-                    _playingPoints[key] = _mappingService.GetMapping(key, positionToPathPoint[key]);
+                    positionToDotPoints[key] = _mappingService.GetMapping(key, positionToPathPoint[key]);
                 }
 
-                return _playingPoints;
+                return positionToDotPoints;
 
             }
             else
@@ -380,10 +380,10 @@ namespace TorviLor.Support
 
                 foreach (var key in positionToPathPoint.Keys)
                 {
-                    _playingPoints[key] = _mappingService.GetMapping(key, positionToPathPoint[key]);
+                    positionToDotPoints[key] = _mappingService.GetMapping(key, positionToPathPoint[key]);
                 }
 
-                return _playingPoints;
+                return positionToDotPoints;
 
             }
         }
