@@ -204,8 +204,7 @@ namespace TorviLor.Bluetooth
                         return connectedCount;
                     }
 
-                    connectedCount = int.Parse(cacheValue);
-                    return connectedCount;
+                    return int.Parse(cacheValue);
                 }
                 catch (Exception e)
                 {
