@@ -88,24 +88,22 @@ namespace TorviLor.Dfu
                                 
                                 Logger.Warn($"{manifest.GetType()}");
                                 Logger.Info($"{bin} {dat}");
-                                // binEntry actually holds the dat_file (init packet) and datEntry
-                                // below holds the bin_file; the names are swapped, not the data.
-                                var binEntry = zipArchive.GetEntry(dat.ToString());
-                                using (var binStream = binEntry.Open())
+                                var datEntry = zipArchive.GetEntry(dat.ToString());
+                                using (var datStream = datEntry.Open())
                                 {
                                     // A deflated entry's stream has no Length, so the entry's
                                     // size is used, and reading goes on until the buffer is full.
-                                    initByte = new byte[binEntry.Length];
-                                    binStream.ReadExactly(initByte, 0, (int)binEntry.Length);
+                                    initByte = new byte[datEntry.Length];
+                                    datStream.ReadExactly(initByte, 0, (int)datEntry.Length);
                                     Logger.Warn($"{Utilities.ConvertByteArrayToString(initByte)}");
                                 }
-                                var datEntry = zipArchive.GetEntry(bin.ToString());
-                                using (var datStream = datEntry.Open())
+                                var binEntry = zipArchive.GetEntry(bin.ToString());
+                                using (var binStream = binEntry.Open())
                                 {
-                                    fwBinaryBytes = new byte[datEntry.Length];
-                                    datStream.ReadExactly(fwBinaryBytes, 0, (int)datEntry.Length);
+                                    fwBinaryBytes = new byte[binEntry.Length];
+                                    binStream.ReadExactly(fwBinaryBytes, 0, (int)binEntry.Length);
                                 }
-                                Logger.Info($"{datEntry}");
+                                Logger.Info($"{binEntry}");
                             }
                         }
                     }
@@ -183,7 +181,7 @@ namespace TorviLor.Dfu
                         {
                             dfuPacketChar = c;
                         }
-                        else if (c.Uuid == DfuUuids.DfuControlChar2)
+                        else if (c.Uuid == DfuUuids.DfuControlPointChar)
                         {
                             dfuControlChar = c;
                         }
@@ -233,10 +231,10 @@ namespace TorviLor.Dfu
             Logger.Warn("Read " + Utilities.ConvertByteArrayToString(readResult.Value.ToArray()));
             // 01 00 is the little-endian CCCD value that enables notifications on the control
             // characteristic.
-            byte[] result = new byte[] { 0x01, 0x00 };
-            var result2 = await descriptor.WriteValueAsync(result.AsBuffer());
+            byte[] notifyValue = new byte[] { 0x01, 0x00 };
+            var writeResult = await descriptor.WriteValueAsync(notifyValue.AsBuffer());
 
-            Logger.Warn($"Write {result2}");
+            Logger.Warn($"Write {writeResult}");
             // Polls the CCCD until it reads back exactly 01 00, so notifications are enabled
             // before any DFU command is written; the update fails if the device does not report
             // that value within ReplyTimeout.
@@ -245,7 +243,7 @@ namespace TorviLor.Dfu
             {
                 readResult = await descriptor.ReadValueAsync(BluetoothCacheMode.Uncached);
                 byte[] readData = readResult.Value.ToArray();
-                if (readData.Length == 2 && readData[0] == result[0] && readData[1] == result[1])
+                if (readData.Length == 2 && readData[0] == notifyValue[0] && readData[1] == notifyValue[1])
                 {
                     break;
                 }

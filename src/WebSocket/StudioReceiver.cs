@@ -111,7 +111,7 @@ namespace TorviLor.WebSocket
 
         public event Action ClientConnectionChanged;
 
-        public void RaiseMyEvent()
+        public void RaiseClientConnectionChanged()
         {
             ClientConnectionChanged?.Invoke();
         }
@@ -127,7 +127,7 @@ namespace TorviLor.WebSocket
             }
 
             HttpServer webSocketServer = new HttpServer(DefaultPort);
-            RequestHandler httpServer = new RequestHandler(webSocketServer);
+            RequestHandler requestHandler = new RequestHandler(webSocketServer);
 
             // Paths must match the strings used in the lookups below. Studio broadcasts and
             // session counts use /v2/audio_to_haptic, and ActiveCountChanged uses /v2/feedbacks.
@@ -283,8 +283,7 @@ namespace TorviLor.WebSocket
         {
             try
             {
-                var sessions = _webSocketServer?.WebSocketServices["/v2/audio_to_haptic"].Sessions.Count;
-                return sessions;
+                return _webSocketServer?.WebSocketServices["/v2/audio_to_haptic"].Sessions.Count;
             }
             catch (Exception e)
             {
@@ -416,7 +415,7 @@ namespace TorviLor.WebSocket
                 }
                 // Counts only active sessions on /v2/feedbacks, not studio sessions.
                 ActiveSessionCount = service.Sessions.ActiveIDs.Count();
-                RaiseMyEvent();
+                RaiseClientConnectionChanged();
             }
             catch (Exception e)
             {
