@@ -19,18 +19,18 @@ namespace TorviLor.ViewModel
         {
             ChangeCategoryCommand = new RelayCommand(ChangeCategory);
             
-            var player = AppCtx.Get<AudioToHapticConfig>();
-            var initIndex = player.Current?.CategoryIndex;
+            var config = AppCtx.Get<AudioToHapticConfig>();
+            var initIndex = config.Current?.CategoryIndex;
 
             Selected(initIndex);
             
-            player.PropertyChanged += (sender, args) =>
+            config.PropertyChanged += (sender, args) =>
             {
                 if (args.PropertyName == nameof(AudioToHapticConfig.ConfigIndex))
                 {
                     Utilities.RunOnUiThread(this, () =>
                     {
-                        Selected(player.Current?.CategoryIndex);
+                        Selected(config.Current?.CategoryIndex);
                     });
                 }
             };
@@ -40,19 +40,19 @@ namespace TorviLor.ViewModel
         {
             int id = int.Parse((string) obj);
 
-            var player = AppCtx.Get<AudioToHapticConfig>();
-            var current = player.Current.CategoryIndex;
+            var config = AppCtx.Get<AudioToHapticConfig>();
+            var current = config.Current.CategoryIndex;
 
             if (id == current)
                 return;
 
-            var settings = player.GetCategorySettings(id);
+            var settings = config.GetCategorySettings(id);
 
             if (settings.Count == 0)
                 return;
             
             var auto = settings[0];
-            player.ChangeConfig(auto.Id);
+            config.ChangeConfig(auto.Id);
             
             Selected(id);
         }
@@ -92,16 +92,16 @@ namespace TorviLor.ViewModel
         public ATHChannelVisibleViewModel()
         {
             ToggleCommand = new RelayCommand(Toggle);
-            var player = AppCtx.Get<AudioToHapticConfig>();
+            var config = AppCtx.Get<AudioToHapticConfig>();
 
-            IsChannelViewVisible = player.IsChannelViewVisible;
+            IsChannelViewVisible = config.IsChannelViewVisible;
         }
 
         private void Toggle(object obj)
         {
-            var player = AppCtx.Get<AudioToHapticConfig>();
-            player.IsChannelViewVisible = !IsChannelViewVisible;
-            this.IsChannelViewVisible = player.IsChannelViewVisible;
+            var config = AppCtx.Get<AudioToHapticConfig>();
+            config.IsChannelViewVisible = !IsChannelViewVisible;
+            this.IsChannelViewVisible = config.IsChannelViewVisible;
             
             OnPropertyChanged(nameof(IsChannelViewVisible));
         }
