@@ -20,9 +20,8 @@ namespace TorviLor.ViewModel
             ChangeCategoryCommand = new RelayCommand(ChangeCategory);
             
             var config = AppCtx.Get<AudioToHapticConfig>();
-            var initIndex = config.Current?.CategoryIndex;
 
-            Selected(initIndex);
+            Selected(config.Current?.CategoryIndex);
             
             config.PropertyChanged += (sender, args) =>
             {
