@@ -167,8 +167,7 @@ namespace TorviLor.ViewModel{
         private void ChangeIntensity(object obj)
         {
             // This throws if the parameter is not a boxed double.
-            var intensity = (double) obj;
-            Intensity = intensity;
+            Intensity = (double) obj;
             OnPropertyChanged(nameof(Intensity));
         }
 
@@ -257,8 +256,7 @@ namespace TorviLor.ViewModel{
         {
             // This throws if the parameter is not a TestMode. Switching modes clears every motor
             // selection, so no dots from the old mode keep being sent.
-            var mode = (TestMode)obj;
-            Mode = mode;
+            Mode = (TestMode)obj;
             OnPropertyChanged(nameof(Mode));
 
 
