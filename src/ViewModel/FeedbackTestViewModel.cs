@@ -229,7 +229,7 @@ namespace TorviLor.ViewModel{
             HandleTesting();
         }
         
-        private long _lastMessageTime;
+        private long _lastTestTime;
 
         public bool IsTesting { get; set; }
         /// <summary>
@@ -239,13 +239,13 @@ namespace TorviLor.ViewModel{
         /// </summary>
         private async void HandleTesting()
         {
-            _lastMessageTime = Utilities.GetCurrentMillis();
+            _lastTestTime = Utilities.GetCurrentMillis();
 
             IsTesting = true;
             OnPropertyChanged(nameof(IsTesting));
             await Task.Delay(200);
 
-            if (Utilities.GetCurrentMillis() - _lastMessageTime > 150)
+            if (Utilities.GetCurrentMillis() - _lastTestTime > 150)
             {
                 IsTesting = false;
                 OnPropertyChanged(nameof(IsTesting));
