@@ -96,9 +96,9 @@ namespace TorviLor.ViewModel
             {
                 // The parameter must be a boxed int within the list bounds. A bad value is
                 // swallowed, and the old set and its index stay selected.
-                var num = (int)obj;
-                SelectedColorSet = ColorSetList[num];
-                SelectedColorSetIndex = num;
+                var index = (int)obj;
+                SelectedColorSet = ColorSetList[index];
+                SelectedColorSetIndex = index;
                 OnPropertyChanged(nameof(SelectedColorSetIndex));
                 OnPropertyChanged(nameof(SelectedColorSet));
             }
