@@ -167,8 +167,7 @@ namespace TorviLor.ViewModel{
         private void ChangeIntensity(object obj)
         {
             // This throws if the parameter is not a boxed double.
-            var intensity = (double) obj;
-            Intensity = intensity;
+            Intensity = (double) obj;
             OnPropertyChanged(nameof(Intensity));
         }
 
@@ -230,7 +229,7 @@ namespace TorviLor.ViewModel{
             HandleTesting();
         }
         
-        private long _lastMessageTime;
+        private long _lastTestTime;
 
         public bool IsTesting { get; set; }
         /// <summary>
@@ -240,13 +239,13 @@ namespace TorviLor.ViewModel{
         /// </summary>
         private async void HandleTesting()
         {
-            _lastMessageTime = Utilities.GetCurrentMillis();
+            _lastTestTime = Utilities.GetCurrentMillis();
 
             IsTesting = true;
             OnPropertyChanged(nameof(IsTesting));
             await Task.Delay(200);
 
-            if (Utilities.GetCurrentMillis() - _lastMessageTime > 150)
+            if (Utilities.GetCurrentMillis() - _lastTestTime > 150)
             {
                 IsTesting = false;
                 OnPropertyChanged(nameof(IsTesting));
@@ -257,8 +256,7 @@ namespace TorviLor.ViewModel{
         {
             // This throws if the parameter is not a TestMode. Switching modes clears every motor
             // selection, so no dots from the old mode keep being sent.
-            var mode = (TestMode)obj;
-            Mode = mode;
+            Mode = (TestMode)obj;
             OnPropertyChanged(nameof(Mode));
 
 
