@@ -14,7 +14,7 @@ namespace TorviLor.Visualize
         /// Six fixed (x, y) pixel offsets, one per motor from left to right. The y values dip
         /// toward the middle to form an arc.
         /// </summary>
-        private int[,] test = new int[,]
+        private int[,] layouts = new int[,]
         {
             {0, 30},
             {25, 10 },
@@ -35,8 +35,8 @@ namespace TorviLor.Visualize
 
             for (var i = 0; i < 6; i++)
             {
-                var x = test[i, 0];
-                var y = test[i, 1];
+                var x = layouts[i, 0];
+                var y = layouts[i, 1];
                 var circle = new VisualizeCircle();
                 circle.HorizontalAlignment = HorizontalAlignment.Left;
                 circle.VerticalAlignment = VerticalAlignment.Top;
