@@ -11,14 +11,14 @@ namespace TorviLor.Visualize
     {
         public bool IsLeft
         {
-            get { return (bool) GetValue(StateProperty); }
-            set { SetValue(StateProperty, value); }
+            get { return (bool) GetValue(IsLeftProperty); }
+            set { SetValue(IsLeftProperty, value); }
         }
 
         /// <summary>
         /// Registered under the name "IsLeft", with the default false.
         /// </summary>
-        public static readonly DependencyProperty StateProperty =
+        public static readonly DependencyProperty IsLeftProperty =
             DependencyProperty.Register("IsLeft", typeof(bool), typeof(TactosyLayout), new PropertyMetadata(false));
 
         /// <summary>
