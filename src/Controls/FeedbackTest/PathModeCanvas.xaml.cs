@@ -57,7 +57,6 @@ namespace TorviLor.Controls.FeedbackTest
             var currentTime = Utilities.GetCurrentMillis();
             // Thicker stroke for higher intensity; for example, intensity 50 gives 2 + 50/5 = 12.
             Line.StrokeThickness = 2 + ((FeedbackTestViewModel.Instance?.Intensity ?? 0) / 5d);
-            Polyline line = Line;
 
             var currX = (int)currentPoint.X;
             var currY = (int)currentPoint.Y;
@@ -71,7 +70,7 @@ namespace TorviLor.Controls.FeedbackTest
 
             // The point is drawn before the 5 ms check, so the path stays continuous even when
             // feedback is skipped.
-            line.Points.Add(currentPoint);
+            Line.Points.Add(currentPoint);
 
             // Sends at most one feedback per 5 ms. The previous point and time change only when
             // feedback is sent.
