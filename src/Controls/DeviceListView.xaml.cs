@@ -21,10 +21,10 @@ namespace TorviLor.Controls
         /// </summary>
         private void ClickRight(object sender, RoutedEventArgs e)
         {
-            var viewmode = this.ScrollViewer.DataContext as ViewModel.DeviceListViewModel;
-            if (viewmode != null)
+            var viewModel = this.ScrollViewer.DataContext as ViewModel.DeviceListViewModel;
+            if (viewModel != null)
             {
-                viewmode.SetSelectedAreaCommand
+                viewModel.SetSelectedAreaCommand
                     .Execute(false);
             }
 
@@ -36,10 +36,10 @@ namespace TorviLor.Controls
         /// </summary>
         private void ClickLeft(object sender, RoutedEventArgs e)
         {
-            var viewmode = this.ScrollViewer.DataContext as ViewModel.DeviceListViewModel;
-            if (viewmode != null)
+            var viewModel = this.ScrollViewer.DataContext as ViewModel.DeviceListViewModel;
+            if (viewModel != null)
             {
-                viewmode.SetSelectedAreaCommand
+                viewModel.SetSelectedAreaCommand
                     .Execute(true);
             }
 
