@@ -66,8 +66,7 @@ namespace TorviLor.Internal
 
             try
             {
-                var packageUrl = _cachedPackageVersionUrlMap[version];
-                DownloadInfo = packageUrl;
+                DownloadInfo = _cachedPackageVersionUrlMap[version];
                 var destPath = GetSourceFilePath();
 
                 using (var output = File.Create(destPath))
