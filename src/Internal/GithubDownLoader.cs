@@ -203,21 +203,21 @@ namespace TorviLor.Internal
                 return null;
             }
 
-            var dle = Path.Combine(Constants.BhapticsAppDataFolder, _installFolderName + "\\" + DownloadInfo.Version);
-            if (!Directory.Exists(dle)) {
-                Directory.CreateDirectory(dle);
+            var versionFolder = Path.Combine(Constants.BhapticsAppDataFolder, _installFolderName + "\\" + DownloadInfo.Version);
+            if (!Directory.Exists(versionFolder)) {
+                Directory.CreateDirectory(versionFolder);
             }
-            return Path.Combine(dle, DownloadInfo.FileName);
+            return Path.Combine(versionFolder, DownloadInfo.FileName);
         }
 
         public string GetExtractDestFolder()
         {
-            var dle = Path.Combine(Constants.BhapticsAppDataFolder, _installFolderName + "\\app");
-            if (!Directory.Exists(dle))
+            var appFolder = Path.Combine(Constants.BhapticsAppDataFolder, _installFolderName + "\\app");
+            if (!Directory.Exists(appFolder))
             {
-                Directory.CreateDirectory(dle);
+                Directory.CreateDirectory(appFolder);
             }
-            return dle;
+            return appFolder;
         }
 
         private void CheckExeFile() {
