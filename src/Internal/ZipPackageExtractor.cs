@@ -50,8 +50,7 @@ namespace TorviLor.Internal
 
                                 if (progress != null && totalBytes > 0)
                                 {
-                                    var progressValue = (1.0 * totalBytesCopied / totalBytes);
-                                    progress.Report(progressValue);
+                                    progress.Report(1.0 * totalBytesCopied / totalBytes);
                                 }
 
                             } while (bytesCopied > 0);
