@@ -60,7 +60,7 @@ namespace TorviLor.Designer
         public static Dictionary<PositionType, PathPoint> ConvertWithOption(PositionType pos, PathPoint point,
             RotationOption option)
         {
-            var y = (float) (point.Y - option.OffsetY);
+            var y = point.Y - option.OffsetY;
 
             if (y < 0 || y > 1)
                 return null;
