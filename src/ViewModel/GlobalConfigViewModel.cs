@@ -17,7 +17,7 @@ namespace TorviLor.ViewModel
         public static GlobalConfigViewModel Instance;
 
         public RelayCommand StableCommand { get; set; }
-        public RelayCommand MinimizeToTrashCommand { get; set; }
+        public RelayCommand MinimizeToTrayCommand { get; set; }
         public RelayCommand EnableWebUiCommand { get; set; }
         public RelayCommand ToggleStartUpCommand { get; set; }
         public RelayCommand ToggleAutoUpdateCommand { get; set; }
@@ -43,7 +43,7 @@ namespace TorviLor.ViewModel
             Instance = this;
             
             StableCommand = new RelayCommand(StableChange);
-            MinimizeToTrashCommand = new RelayCommand(MinimizeTray);
+            MinimizeToTrayCommand = new RelayCommand(MinimizeTray);
             EnableWebUiCommand = new RelayCommand(EnableWebUi);
             ToggleStartUpCommand = new RelayCommand(SetupStartup);
             ToggleAutoUpdateCommand = new RelayCommand(ToggleAutoUpdate);
