@@ -8,7 +8,7 @@ namespace TorviLor.Audio.Processing
     /// <summary>
     ///     Very basic spectrum provider class.
     /// </summary>
-    public class BasicSpectrumProvider : FftProviderW, ISpectrumProvider
+    public class BasicSpectrumProvider : FftProvider, ISpectrumProvider
     {
         public int _sampleRate;
         /// <summary>

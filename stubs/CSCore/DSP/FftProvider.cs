@@ -1,15 +1,16 @@
-namespace TorviLor.Audio.Processing
+// Stand-in for CSCore's FftProvider, used because NuGet does not serve CSCore: it keeps the newest
+// samples of a stream and turns them into a spectrum.
+namespace CSCore.DSP
 {
     using System;
 
-    using CSCore.DSP;
     using CSCore.Utils;
 
     /// <summary>
     /// Keeps the newest FftSize frames of a stream, its channels averaged into one, and turns them
-    /// into a spectrum with the program's own radix-2 FFT.
+    /// into a spectrum with a plain radix-2 FFT.
     /// </summary>
-    public class FftProviderW
+    public class FftProvider
     {
         private readonly int _channels;
 
@@ -23,7 +24,7 @@ namespace TorviLor.Audio.Processing
 
         private int _position;
 
-        public FftProviderW(int channels, FftSize fftSize)
+        public FftProvider(int channels, FftSize fftSize)
         {
             _channels = channels;
             FftSize = fftSize;
