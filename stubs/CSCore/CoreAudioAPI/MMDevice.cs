@@ -23,6 +23,8 @@ namespace CSCore.CoreAudioAPI
 
         private readonly object _lock = new object();
 
+        private readonly object _renderLock = new object();
+
         private readonly Queue<float> _queue = new Queue<float>();
 
         private readonly List<WasapiLoopbackCapture> _captures = new List<WasapiLoopbackCapture>();
@@ -116,34 +118,39 @@ namespace CSCore.CoreAudioAPI
         /// </summary>
         private void Render(object state)
         {
-            float[] block;
-            WasapiLoopbackCapture[] captures;
-            lock (_lock)
+            // Timer callbacks overlap when the pool is slow: one render at a time hands the blocks
+            // on in the order they were played.
+            lock (_renderLock)
             {
-                if (_timer == null)
+                float[] block;
+                WasapiLoopbackCapture[] captures;
+                lock (_lock)
                 {
-                    return;
+                    if (_timer == null)
+                    {
+                        return;
+                    }
+
+                    var due = _clock.ElapsedMilliseconds * MixFormat.SampleRate / 1000 - _framesPlayed;
+                    if (due <= 0)
+                    {
+                        return;
+                    }
+
+                    _framesPlayed += due;
+                    block = new float[due * MixFormat.Channels];
+                    for (var i = 0; i < block.Length && _queue.Count > 0; i++)
+                    {
+                        block[i] = _queue.Dequeue();
+                    }
+
+                    captures = _captures.ToArray();
                 }
 
-                var due = _clock.ElapsedMilliseconds * MixFormat.SampleRate / 1000 - _framesPlayed;
-                if (due <= 0)
+                foreach (var capture in captures)
                 {
-                    return;
+                    capture.Deliver(block);
                 }
-
-                _framesPlayed += due;
-                block = new float[due * MixFormat.Channels];
-                for (var i = 0; i < block.Length && _queue.Count > 0; i++)
-                {
-                    block[i] = _queue.Dequeue();
-                }
-
-                captures = _captures.ToArray();
-            }
-
-            foreach (var capture in captures)
-            {
-                capture.Deliver(block);
             }
         }
     }
