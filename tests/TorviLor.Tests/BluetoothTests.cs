@@ -104,12 +104,14 @@ namespace TorviLor.Tests
         [InlineData(true)]
         public void PlayerFrameIsWrittenToTheMotorCharacteristic(bool stable)
         {
-            var peripheral = SimulatedDevices.Register("Tactal");
-            SimulatedDevices.PairAndConnect(peripheral);
+            // Set before the device connects: the player may write to it (the end of an earlier
+            // test's frame) as soon as it is connected.
             Settings.Default.UseStableConnection = stable;
             var player = AppCtx.Get<HapticFeedbackPlayer>();
             try
             {
+                var peripheral = SimulatedDevices.Register("Tactal");
+                SimulatedDevices.PairAndConnect(peripheral);
                 player.Submit("bluetooth-test", PositionType.Head,
                     new List<DotPoint> { new DotPoint(0, 40), new DotPoint(2, 80) }, 1000);
 
