@@ -95,9 +95,6 @@ namespace TorviLor.Utils
                 var ws = new WebSocketSharp.WebSocket(url);
                 var connection = new Connection();
                 connection.IsConnected = ConnectStatus.Connecting;
-                ws.OnMessage += (sender, e) =>
-                {
-                };
                 // On close the connection is only marked Disconnected. The next Send call is what
                 // starts the reconnect.
                 ws.OnClose += (sender, e) =>
